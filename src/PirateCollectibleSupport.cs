@@ -526,7 +526,7 @@ namespace Behold.Pirates
             // Takes the first creature that is not a boss as the template.
             for (int index = 0; index < GameInfo.AllCreatureCount; index++) {
                 Creature candidate = GameInfo.GetCreature(index);
-                if (candidate && candidate.BossType == BossType.None) return candidate;
+                if (candidate && candidate.BossType == CreatureBossType.None) return candidate;
             }
             return null;
         }
