@@ -24,6 +24,7 @@ public sealed class Host
 
     public Host()
     {
+        UnityEngine.Random.InitState(1);
         Paths.ConfigPath = Path.Combine(Folder, "config");
         Application.persistentDataPath = Path.Combine(Folder, "data");
         Plugin = (Plugin)Chainloader.LoadPlugins(typeof(Plugin).Assembly).Single();

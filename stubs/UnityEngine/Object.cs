@@ -286,6 +286,7 @@ namespace UnityEngine
                 return;
             bool before = IsLive;
             _activeSelf = value;
+            Physics.Stamp++;
             if (before != IsLive)
                 RefreshTree();
         }
@@ -449,6 +450,7 @@ namespace UnityEngine
                 go._transform._destroyed = true;
                 go._destroyed = true;
             }
+            Physics.Stamp++;
         }
 
         private static void CollectObjects(GameObject go, List<GameObject> result)
@@ -586,6 +588,7 @@ namespace UnityEngine
             if (go != null && !go._isAsset)
             {
                 go._isAsset = true;
+                Physics.Stamp++;
                 go.RefreshTree();
             }
         }

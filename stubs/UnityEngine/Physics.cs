@@ -292,6 +292,14 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        // World bounds and activity, valid while no pose, hierarchy, activity or shape changed (Physics.Stamp).
+        [NonSerialized]
+        private int _stamp = -1;
+        [NonSerialized]
+        private Bounds _bounds;
+        [NonSerialized]
+        private bool _live;
+
         public Collider()
         {
             Physics.Colliders.Add(this);
@@ -315,41 +323,78 @@ namespace UnityEngine
         }
 
         // World-space axis-aligned box around the shape.
-        public Bounds bounds => ComputeBounds();
+        public Bounds bounds
+        {
+            get
+            {
+                Refresh();
+                return _bounds;
+            }
+        }
+
+        internal bool IsLive
+        {
+            get
+            {
+                Refresh();
+                return _live;
+            }
+        }
 
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
+
+        private void Refresh()
+        {
+            if (_stamp == Physics.Stamp)
+                return;
+            _bounds = ComputeBounds();
+            _live = _go != null && _go.IsLive;
+            _stamp = Physics.Stamp;
+        }
 
         internal virtual Bounds ComputeBounds() => new Bounds(transform.position, Vector3.zero);
 
         internal Bounds BoxBounds(Vector3 center, Vector3 size)
         {
             Transform t = transform;
-            Vector3 e = size * 0.5f;
-            var result = new Bounds(t.TransformPoint(center), Vector3.zero);
-            for (int corner = 0; corner < 8; corner++)
-            {
-                result.Encapsulate(t.TransformPoint(center + new Vector3(
-                    (corner & 1) == 0 ? -e.x : e.x, (corner & 2) == 0 ? -e.y : e.y, (corner & 4) == 0 ? -e.z : e.z)));
-            }
-            return result;
+            Vector3 e = size * 0.5f, c = t.TransformPoint(center);
+            Vector3 ax = t.TransformPoint(center + new Vector3(e.x, 0f, 0f)) - c;
+            Vector3 ay = t.TransformPoint(center + new Vector3(0f, e.y, 0f)) - c;
+            Vector3 az = t.TransformPoint(center + new Vector3(0f, 0f, e.z)) - c;
+            return new Bounds(c, 2f * new Vector3(
+                Mathf.Abs(ax.x) + Mathf.Abs(ay.x) + Mathf.Abs(az.x),
+                Mathf.Abs(ax.y) + Mathf.Abs(ay.y) + Mathf.Abs(az.y),
+                Mathf.Abs(ax.z) + Mathf.Abs(ay.z) + Mathf.Abs(az.z)));
         }
 
         internal Bounds SphereBounds(Vector3 worldCenter, float worldRadius) =>
             new Bounds(worldCenter, Vector3.one * (2f * Mathf.Abs(worldRadius)));
+
+        // Shape setters call this so cached bounds are recomputed.
+        internal static T Changed<T>(T value)
+        {
+            Physics.Stamp++;
+            return value;
+        }
     }
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
+        private Vector3 _center, _size = Vector3.one;
+
+        public Vector3 center { get => _center; set => _center = Changed(value); }
+        public Vector3 size { get => _size; set => _size = Changed(value); }
 
         internal override Bounds ComputeBounds() => BoxBounds(center, size);
     }
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
+        private Vector3 _center;
+        private float _radius = 0.5f;
+
+        public Vector3 center { get => _center; set => _center = Changed(value); }
+        public float radius { get => _radius; set => _radius = Changed(value); }
 
         internal override Bounds ComputeBounds()
         {
@@ -361,11 +406,15 @@ namespace UnityEngine
 
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
+        private Vector3 _center;
+        private float _radius = 0.5f, _height = 2f;
+        private int _direction = 1;
+
+        public Vector3 center { get => _center; set => _center = Changed(value); }
+        public float radius { get => _radius; set => _radius = Changed(value); }
+        public float height { get => _height; set => _height = Changed(value); }
         // 0, 1, 2: the capsule runs along local x, y or z.
-        public int direction { get; set; } = 1;
+        public int direction { get => _direction; set => _direction = Changed(value); }
 
         internal override Bounds ComputeBounds()
         {
@@ -405,6 +454,8 @@ namespace UnityEngine
         public const int AllLayers = ~0;
 
         internal static readonly List<Rigidbody> Bodies = new List<Rigidbody>();
+        // Bumped by every change that can move or hide a collider.
+        internal static int Stamp;
         internal static readonly List<Collider> Colliders = new List<Collider>();
         private static readonly HashSet<(int, int)> s_ignoredPairs = new HashSet<(int, int)>();
 
@@ -467,16 +518,18 @@ namespace UnityEngine
             Vector3 origin = ray.origin, direction = ray.direction;
             if (direction.sqrMagnitude == 0f)
                 return hits;
-            foreach (Collider collider in Colliders.ToArray())
+            for (int i = 0; i < Colliders.Count; i++)
             {
-                if (!collider || !collider.enabled || collider.gameObject == null || !collider.gameObject.IsLive ||
-                    (layerMask & (1 << collider.gameObject.layer)) == 0 ||
+                Collider collider = Colliders[i];
+                if (collider._destroyed || !collider.enabled || !collider.IsLive ||
+                    (layerMask & (1 << collider._go.layer)) == 0 ||
                     (collider.isTrigger && query != QueryTriggerInteraction.Collide))
                 {
                     continue;
                 }
                 Bounds bounds = collider.bounds;
-                bounds.extents += Vector3.one * radius;
+                if (radius > 0f)
+                    bounds.extents += Vector3.one * radius;
                 if (!IntersectRay(bounds, origin, direction, out float enter, out Vector3 normal))
                     continue;
                 if (enter > maxDistance)
@@ -507,36 +560,43 @@ namespace UnityEngine
         // Entry distance of the ray into the box (negative when it starts inside) and the face normal it enters.
         private static bool IntersectRay(Bounds bounds, Vector3 origin, Vector3 direction, out float enter, out Vector3 normal)
         {
-            Vector3 min = bounds.min, max = bounds.max;
             float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
+            int axisHit = -1;
+            enter = 0f;
             normal = Vector3.zero;
-            for (int axis = 0; axis < 3; axis++)
+            if (!Slab(origin.x, direction.x, bounds.center.x, bounds.extents.x, 0, ref tMin, ref tMax, ref axisHit) ||
+                !Slab(origin.y, direction.y, bounds.center.y, bounds.extents.y, 1, ref tMin, ref tMax, ref axisHit) ||
+                !Slab(origin.z, direction.z, bounds.center.z, bounds.extents.z, 2, ref tMin, ref tMax, ref axisHit) ||
+                tMin > tMax || tMax < 0f)
             {
-                float o = axis == 0 ? origin.x : axis == 1 ? origin.y : origin.z;
-                float d = axis == 0 ? direction.x : axis == 1 ? direction.y : direction.z;
-                float lo = axis == 0 ? min.x : axis == 1 ? min.y : min.z;
-                float hi = axis == 0 ? max.x : axis == 1 ? max.y : max.z;
-                if (Mathf.Abs(d) < 1e-9f)
-                {
-                    if (o < lo || o > hi)
-                    {
-                        enter = 0f;
-                        return false;
-                    }
-                    continue;
-                }
-                float t1 = (lo - o) / d, t2 = (hi - o) / d;
-                float near = Mathf.Min(t1, t2), far = Mathf.Max(t1, t2);
-                if (near > tMin)
-                {
-                    tMin = near;
-                    float sign = d > 0f ? -1f : 1f;
-                    normal = axis == 0 ? new Vector3(sign, 0f, 0f) : axis == 1 ? new Vector3(0f, sign, 0f) : new Vector3(0f, 0f, sign);
-                }
-                tMax = Mathf.Min(tMax, far);
+                return false;
             }
             enter = tMin;
-            return tMin <= tMax && tMax >= 0f;
+            if (axisHit == 0)
+                normal = new Vector3(direction.x > 0f ? -1f : 1f, 0f, 0f);
+            else if (axisHit == 1)
+                normal = new Vector3(0f, direction.y > 0f ? -1f : 1f, 0f);
+            else if (axisHit == 2)
+                normal = new Vector3(0f, 0f, direction.z > 0f ? -1f : 1f);
+            return true;
+        }
+
+        private static bool Slab(float o, float d, float c, float e, int axis, ref float tMin, ref float tMax, ref int axisHit)
+        {
+            float lo = c - e, hi = c + e;
+            if (d > -1e-9f && d < 1e-9f)
+                return o >= lo && o <= hi;
+            float t1 = (lo - o) / d, t2 = (hi - o) / d;
+            if (t1 > t2)
+                (t1, t2) = (t2, t1);
+            if (t1 > tMin)
+            {
+                tMin = t1;
+                axisHit = axis;
+            }
+            if (t2 < tMax)
+                tMax = t2;
+            return true;
         }
 
         // One physics step: every dynamic body on an active object integrates; poses are written parents first.
@@ -547,7 +607,7 @@ namespace UnityEngine
             var level = new List<Collider>();
             foreach (Collider collider in Colliders)
             {
-                if (collider.enabled && !collider.isTrigger && collider.gameObject != null && collider.gameObject.IsLive &&
+                if (collider.enabled && !collider.isTrigger && collider.IsLive &&
                     !collider.attachedRigidbody)
                 {
                     level.Add(collider);

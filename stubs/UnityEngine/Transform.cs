@@ -65,6 +65,7 @@ namespace UnityEngine
 
         internal void SetParentRaw(Transform parent)
         {
+            Physics.Stamp++;
             _parent?._children.Remove(this);
             _parent = parent;
             parent?._children.Add(this);
@@ -73,25 +74,37 @@ namespace UnityEngine
         public Vector3 localPosition
         {
             get => _localPosition;
-            set => _localPosition = value;
+            set
+            {
+                _localPosition = value;
+                Physics.Stamp++;
+            }
         }
 
         public Quaternion localRotation
         {
             get => _localRotation;
-            set => _localRotation = Quaternion.Normalize(value);
+            set
+            {
+                _localRotation = Quaternion.Normalize(value);
+                Physics.Stamp++;
+            }
         }
 
         public Vector3 localScale
         {
             get => _localScale;
-            set => _localScale = value;
+            set
+            {
+                _localScale = value;
+                Physics.Stamp++;
+            }
         }
 
         public Vector3 position
         {
             get => _parent == null ? _localPosition : _parent.TransformPoint(_localPosition);
-            set => _localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
+            set => localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
         }
 
         public Quaternion rotation

@@ -1,0 +1,59 @@
+using System.Collections;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Behold.Pirates.Tests;
+
+[Collection("game")]
+public sealed class J06BoatAiTests
+{
+    private readonly Host _host;
+
+    public J06BoatAiTests(Host host) => _host = host;
+
+    [Fact]
+    public void APirateClosesInFiresWithinRangeEmptiesAndReloadsHandsTheHelmOnRetreatsAndSinks()
+    {
+        Boat boat = Sea.WaitForPirate(_host);
+        PirateBoatController controller = boat.GetComponent<PirateBoatController>();
+        Player player = Player.LocalPlayer;
+        player.Vitals.Health = 1000000;
+        float range = Field.Get<IList>(controller, "_shooters").Cast<object>()
+            .Max(shooter => Field.Get<PirateWeaponDefinition>(shooter, "Weapon").AttackRange);
+
+        Assert.True(Sea.RunUntil(() => ProjectileManager.Instance.Projectiles.Any(shot => shot.Id >= 3000000000u), 60f));
+        Projectile first = ProjectileManager.Instance.Projectiles.First(shot => shot.Id >= 3000000000u);
+        Assert.True(first.FromNpc);
+        Assert.True(Vector3.Distance(first.Position, player.Transform.position) <= range + 5f);
+        Assert.True(boat._driverYInput.Value > 0.5f);
+        Assert.True(Sea.Flat(boat.HiddenPhysicsRig.position, player.Transform.position) < 60f);
+
+        // Every magazine empties into a reload, and the reload refills it.
+        object shooter = Field.Get<IList>(controller, "_shooters")[0];
+        int magazine = Field.Get<PirateWeaponDefinition>(shooter, "Weapon").MagazineSize;
+        Assert.True(Sea.RunUntil(() => Field.Get<bool>(shooter, "IsReloading"), 40f));
+        Assert.True(Sea.RunUntil(() => !Field.Get<bool>(shooter, "IsReloading") && Field.Get<int>(shooter, "Ammo") < magazine, 10f));
+
+        // The helmsman dies: the helm locks, and a second later a living shooter steers.
+        PirateCrewHealth[] crew = Sea.Crew(boat);
+        crew.Single(member => member.CrewIndex == 0).BoundCreature.ServerChangeHp(-10000);
+        Assert.False(boat.BoatUnlocked);
+        Assert.DoesNotContain(crew, member => member.IsShooter && controller.IsShooterAtHelm(member));
+        EngineLoop.Run(1.2f);
+        Assert.Single(crew, member => member.IsShooter && controller.IsShooterAtHelm(member));
+        Assert.True(boat._driverYInput.Value > 0.5f);
+
+        // With no player left at sea the pirate retreats, and once its crew is gone it sinks away.
+        Sea.MoveTo(new Vector3(0f, 1f, 150f));
+        EngineLoop.Run(1f);
+        Assert.True(controller.IsRetreating);
+        foreach (PirateCrewHealth member in crew.Where(member => member && member.Alive))
+            member.BoundCreature.ServerChangeHp(-10000);
+        Assert.False(boat.BoatRadarUnlocked);
+        EngineLoop.Run(0.5f);
+        Assert.True(controller.IsSinking);
+        Assert.True(Sea.RunUntil(() => !boat, 46f));
+        Sea.Calm(_host);
+    }
+}
