@@ -5,14 +5,14 @@ using UnityEngine;
 namespace Behold.Pirates;
 
 /// <summary>
-/// The weapon a crew member holds: its muzzle, recoil and reload motion, and whether it is out.
-/// A crew member at the helm puts it away; a dead one drops its pose.
+/// The weapon a crew member holds: its muzzle, its recoil, and whether it is out and ready. A crew
+/// member at the helm puts it away; a dead one drops its pose. The crew animator moves the whole
+/// figure, weapon included, while it reloads.
 /// </summary>
 internal sealed class PirateWeaponVisual : MonoBehaviour
 {
     private const float RecoilDistance = 0.08f;
     private const float RecoilRecoverySpeed = 8f;
-    private const float ReloadTiltDegrees = 35f;
     private static readonly List<PirateWeaponVisual> ActiveVisuals = new();
 
     private Boat _boat;
@@ -21,10 +21,8 @@ internal sealed class PirateWeaponVisual : MonoBehaviour
     private PirateCrewPoseDriver _crewPose;
     private Renderer[] _hiddenPlayerHands = Array.Empty<Renderer>();
     private Vector3 _restLocalPosition;
-    private Quaternion _restLocalRotation;
     private float _recoil;
-    private float _reloadStart = -1f;
-    private float _reloadDuration;
+    private float _reloadedAt;
     private bool _driving;
     private bool _corpse;
 
@@ -37,13 +35,12 @@ internal sealed class PirateWeaponVisual : MonoBehaviour
         _crewPose = crewPose;
         _hiddenPlayerHands = hiddenPlayerHands ?? Array.Empty<Renderer>();
         _restLocalPosition = transform.localPosition;
-        _restLocalRotation = transform.localRotation;
     }
 
     /// <summary>
-    /// Only a weapon that is out, on a living crew member, fires.
+    /// Only a loaded weapon that is out, on a living crew member, fires.
     /// </summary>
-    public bool CanFire => !_corpse && !_driving && isActiveAndEnabled && _boat;
+    public bool CanFire => !_corpse && !_driving && isActiveAndEnabled && _boat && Time.time >= _reloadedAt;
 
     public bool HasHandPose => !_corpse && _crewPose && _crewPose.HasPose;
 
@@ -59,8 +56,7 @@ internal sealed class PirateWeaponVisual : MonoBehaviour
 
     public void Reload(float duration)
     {
-        _reloadStart = Time.time;
-        _reloadDuration = Mathf.Max(0.1f, duration);
+        _reloadedAt = Time.time + duration;
     }
 
     /// <summary>
@@ -130,17 +126,6 @@ internal sealed class PirateWeaponVisual : MonoBehaviour
     private void LateUpdate()
     {
         _recoil = Mathf.MoveTowards(_recoil, 0f, Time.deltaTime * RecoilRecoverySpeed);
-        float reload = 0f;
-        if (_reloadStart >= 0f)
-        {
-            float progress = (Time.time - _reloadStart) / _reloadDuration;
-            if (progress >= 1f)
-                _reloadStart = -1f;
-            else
-                reload = Mathf.Sin(progress * Mathf.PI);
-        }
-
         transform.localPosition = _restLocalPosition + Vector3.back * (_recoil * RecoilDistance);
-        transform.localRotation = _restLocalRotation * Quaternion.Euler(reload * ReloadTiltDegrees, 0f, 0f);
     }
 }

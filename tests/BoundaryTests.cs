@@ -13,7 +13,7 @@ public sealed class BoundaryTests
     [Fact]
     public void TheShorelineComesFromTheLoadedIslandsGeometryAndBoundaryIndicesWrap()
     {
-        OpenSeaBoundary boundary = Field.Get<OpenSeaBoundary>(Sea.Encounter, "_openSeaBoundary");
+        OpenSeaBoundary boundary = Field.Get<OpenSeaBoundary>(PirateScenes.Encounter, "_openSeaBoundary");
         // The stand-in island is a 200 x 160 box around the origin.
         Assert.Equal(72, boundary.SampleCount);
         Assert.Equal(50f, boundary.GetDistanceFromShoreline(new Vector3(150f, 3f, 0f)), 0.5f);

@@ -14,21 +14,21 @@ public sealed class FireControlTests
     [Fact]
     public void ShotsLeadAMovingTargetBeyondTheAimError()
     {
-        Sea.WaitForPirate(_host);
+        PirateScenes.Chase(_host);
         Player player = Player.LocalPlayer;
         player.Vitals.Health = 1000000;
-        Assert.True(Sea.RunUntil(() => ProjectileManager.Instance.Projectiles.Any(shot => shot.Id >= 3000000000u), 60f));
+        Assert.True(PirateScenes.RunUntil(() => ProjectileManager.Instance.Projectiles.Any(shot => shot.Id >= 3000000000u), 60f));
 
         // The player runs sideways at 40 m/s: even the fastest shot leads it by over seven degrees, more than the
         // four degrees of aim error and the spread of its weapon.
         Vector3 motion = Vector3.Cross(Vector3.up,
-            (player.Transform.position - Sea.ActiveBoats.Keys.First().transform.position).normalized) * 40f;
+            (player.Transform.position - PirateScenes.ActiveBoats.Keys.First().transform.position).normalized) * 40f;
         SteadyVelocity steady = new GameObject("Steady").AddComponent<SteadyVelocity>();
         steady.Motion = motion;
         EngineLoop.Frame();
         int led = 0;
         int shots = 0;
-        Sea.RunUntil(() =>
+        PirateScenes.RunUntil(() =>
         {
             Vector3 target = player.Transform.position + Vector3.up * 0.8f;
             foreach (Projectile shot in ProjectileManager.Instance.Projectiles.Where(shot => shot.Id >= 3000000000u && shot.Age == 0f))
@@ -42,7 +42,7 @@ public sealed class FireControlTests
         Assert.True(shots >= 6);
         Assert.Equal(shots, led);
         Object.DestroyImmediate(steady.gameObject);
-        Sea.Calm(_host);
+        PirateScenes.Calm(_host);
     }
 }
 

@@ -38,7 +38,7 @@ public sealed class J01StartTests
         Assert.True(written.Length > 50);
         Assert.All(written, method => Assert.Contains(method, applied));
 
-        GameObject root = Sea.Encounter.gameObject;
+        GameObject root = PirateScenes.Encounter.gameObject;
         Assert.NotNull(root.GetComponent<PirateGunshotAudio>());
     }
 

@@ -15,35 +15,35 @@ public sealed class J04ChaseTests
     [Fact]
     public void APlayerAtSeaWithWorthDrawsAFleet250MetresOutWhichReinforcesOnlyAfter30SecondsAndLeavesWhenDisabled()
     {
-        Sea.Calm(_host);
+        PirateScenes.Calm(_host);
         // Near the island nothing comes, whatever the player carries.
-        Sea.MoveTo(new Vector3(0f, 1f, 150f));
-        Sea.Carry("gold bar");
+        PirateScenes.MoveTo(new Vector3(0f, 1f, 150f));
+        PirateScenes.Carry("gold bar");
         EngineLoop.Run(2.5f);
-        Assert.Empty(Sea.ActiveBoats);
+        Assert.Empty(PirateScenes.ActiveBoats);
 
-        Sea.MoveTo(Host.SeaPosition);
-        Assert.True(Sea.RunUntil(() => Sea.ActiveBoats.Count > 0, 2f));
-        Dictionary<Boat, int> fleet = Sea.ActiveBoats;
+        PirateScenes.MoveTo(Host.SeaPosition);
+        Assert.True(PirateScenes.RunUntil(() => PirateScenes.ActiveBoats.Count > 0, 2f));
+        Dictionary<Boat, int> fleet = PirateScenes.ActiveBoats;
         Assert.All(fleet.Keys, boat =>
         {
             Assert.True(PirateBoatSupport.IsPirateBoat(boat));
-            Assert.InRange(Sea.Flat(Player.LocalPlayer.Transform.position, boat.transform.position), 240f, 275f);
+            Assert.InRange(PirateScenes.Flat(Player.LocalPlayer.Transform.position, boat.transform.position), 240f, 275f);
             Assert.True(boat.BoatUnlocked && boat.BoatRadarUnlocked);
         });
         Assert.All(fleet.Values, worth => Assert.True(worth > 0));
 
         // Far more worth doesn't call reinforcements before the cooldown has passed.
-        Sea.Carry("sniper rifle", 1);
-        Sea.Carry("assault rifle", 2);
+        PirateScenes.Carry("sniper rifle", 1);
+        PirateScenes.Carry("assault rifle", 2);
         EngineLoop.Run(5f);
-        Assert.Equal(fleet.Keys.OrderBy(boat => boat.ObjectId), Sea.ActiveBoats.Keys.OrderBy(boat => boat.ObjectId));
+        Assert.Equal(fleet.Keys.OrderBy(boat => boat.ObjectId), PirateScenes.ActiveBoats.Keys.OrderBy(boat => boat.ObjectId));
 
         _host.Setting<bool>("Pirates", "Enabled").Value = false;
         EngineLoop.Run(1.2f);
-        Assert.Empty(Sea.ActiveBoats);
+        Assert.Empty(PirateScenes.ActiveBoats);
         Assert.All(fleet.Keys, boat => Assert.False(boat));
-        Sea.Calm(_host);
+        PirateScenes.Calm(_host);
     }
 
     [Fact]

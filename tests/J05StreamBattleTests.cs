@@ -16,7 +16,7 @@ public sealed class J05StreamBattleTests
     [Fact]
     public void TwoFleetsFightBeyondTheBoundaryTheTrailingOneReinforcesAndEmptiedFleetsGetMatchedBoats()
     {
-        Sea.Calm(_host);
+        PirateScenes.Calm(_host);
         List<string> log = new List<string>();
         void Listen(ManualLogSource source, LogLevel level, string message) => log.Add(message);
         ManualLogSource.LogEvent += Listen;
@@ -24,25 +24,25 @@ public sealed class J05StreamBattleTests
         {
             _host.Setting<int>("Stream", "BoatsPerTeam").Value = 2;
             _host.Setting<bool>("Stream", "Enabled").Value = true;
-            Assert.True(Sea.RunUntil(() => Sea.ActiveBoats.Count == 4, 2.5f));
-            OpenSeaBoundary boundary = Field.Get<OpenSeaBoundary>(Sea.Encounter, "_openSeaBoundary");
-            Assert.Equal(2, Sea.ActiveBoats.Keys.Count(boat => PirateBoatSupport.GetTeam(boat) == PirateTeam.Crimson));
-            Assert.Equal(2, Sea.ActiveBoats.Keys.Count(boat => PirateBoatSupport.GetTeam(boat) == PirateTeam.Azure));
-            Assert.All(Sea.ActiveBoats.Keys, boat => Assert.True(boundary.IsBeyondBoundary(boat.transform.position, 300f)));
+            Assert.True(PirateScenes.RunUntil(() => PirateScenes.ActiveBoats.Count == 4, 2.5f));
+            OpenSeaBoundary boundary = Field.Get<OpenSeaBoundary>(PirateScenes.Encounter, "_openSeaBoundary");
+            Assert.Equal(2, PirateScenes.ActiveBoats.Keys.Count(boat => PirateBoatSupport.GetTeam(boat) == PirateTeam.Crimson));
+            Assert.Equal(2, PirateScenes.ActiveBoats.Keys.Count(boat => PirateBoatSupport.GetTeam(boat) == PirateTeam.Azure));
+            Assert.All(PirateScenes.ActiveBoats.Keys, boat => Assert.True(boundary.IsBeyondBoundary(boat.transform.position, 300f)));
 
             // Azure loses a boat and trails: Azure calls reinforcements, Crimson doesn't.
-            Boat lost = Sea.ActiveBoats.Keys.First(boat => PirateBoatSupport.GetTeam(boat) == PirateTeam.Azure);
+            Boat lost = PirateScenes.ActiveBoats.Keys.First(boat => PirateBoatSupport.GetTeam(boat) == PirateTeam.Azure);
             Server.Instance.Despawn(lost.gameObject);
-            Assert.True(Sea.RunUntil(() => log.Any(line => line.StartsWith("Azure fleet called")), 2.5f));
+            Assert.True(PirateScenes.RunUntil(() => log.Any(line => line.StartsWith("Azure fleet called")), 2.5f));
             Assert.DoesNotContain(log, line => line.StartsWith("Crimson fleet called"));
 
-            foreach (Boat boat in Sea.ActiveBoats.Keys)
+            foreach (Boat boat in PirateScenes.ActiveBoats.Keys)
                 Server.Instance.Despawn(boat.gameObject);
-            Assert.True(Sea.RunUntil(() => Sea.ActiveBoats.Count == 2, 2.5f));
+            Assert.True(PirateScenes.RunUntil(() => PirateScenes.ActiveBoats.Count == 2, 2.5f));
             Assert.Contains("Both depleted fleets called matched reinforcements.", log);
-            Boat[] matched = Sea.ActiveBoats.Keys.OrderBy(PirateBoatSupport.GetTeam).ToArray();
+            Boat[] matched = PirateScenes.ActiveBoats.Keys.OrderBy(PirateBoatSupport.GetTeam).ToArray();
             Assert.Equal(new[] { PirateTeam.Crimson, PirateTeam.Azure }, matched.Select(PirateBoatSupport.GetTeam));
-            Assert.Equal(Sea.ActiveBoats[matched[0]], Sea.ActiveBoats[matched[1]]);
+            Assert.Equal(PirateScenes.ActiveBoats[matched[0]], PirateScenes.ActiveBoats[matched[1]]);
 
             // Leaving the battle mode clears its fleets.
             _host.Setting<bool>("Stream", "Enabled").Value = false;
@@ -52,7 +52,7 @@ public sealed class J05StreamBattleTests
         finally
         {
             ManualLogSource.LogEvent -= Listen;
-            Sea.Calm(_host);
+            PirateScenes.Calm(_host);
         }
     }
 }

@@ -14,9 +14,9 @@ public sealed class J07CrewTests
     [Fact]
     public void APirateBoatCarriesAHelmsmanAndArmedShootersWithHitboxesHealthAndBoundCreatures()
     {
-        Boat boat = Sea.WaitForPirate(_host);
+        Boat boat = PirateScenes.Chase(_host);
         EngineLoop.Run(0.5f);
-        PirateCrewHealth[] crew = Sea.Crew(boat);
+        PirateCrewHealth[] crew = PirateScenes.Crew(boat);
         int shooters = (boat.CurSkin & 0b111) + 1;
 
         Assert.Equal(shooters + 1, crew.Length);
@@ -47,6 +47,6 @@ public sealed class J07CrewTests
             Assert.True(member.GetComponentInChildren<PirateWeaponVisual>().CanFire);
         });
         Assert.False(helmsman.GetComponentInChildren<PirateWeaponVisual>(true).CanFire);
-        Sea.Calm(_host);
+        PirateScenes.Calm(_host);
     }
 }

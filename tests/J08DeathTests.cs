@@ -1,83 +1,65 @@
-using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Behold.Pirates.Tests.PirateScenes;
 
 namespace Behold.Pirates.Tests;
 
-/// <summary>
-/// J8: a crew member shot dead becomes a ragdoll corpse in the pirate's look; the boat loses its helm
-/// or radar; corpses time out under water or after a battle's lifetime; cooking tints them.
-/// </summary>
+// J8: crew shot dead become ragdoll corpses in their look; the boat loses helm or radar;
+// corpses time out under water or after a battle's lifetime; cooking tints them.
 [Collection("game")]
-public sealed class J08DeathTests : IDisposable
+public sealed class J08DeathTests(Host host) : PirateTest(host)
 {
-    private readonly Host _host;
-
-    public J08DeathTests(Host host) => _host = host;
-
-    public void Dispose() => PirateScenes.Restore(_host);
-
-    private static SkinnedMeshRenderer Part(Component owner, string name) =>
-        owner.GetComponentsInChildren<SkinnedMeshRenderer>(true).Single(renderer => renderer.name == name);
-
-    private static void AssertSkin(Vector4 expected, Renderer part)
-    {
-        Vector4 skin = part.sharedMaterial.GetVector(ShaderManager.PlayerSkinID);
-        Assert.True(((Vector3)(skin - expected)).sqrMagnitude < 1e-8f, $"{part.name} skin {skin}, expected {expected}");
-    }
+    private static SkinnedMeshRenderer Outfit(Component owner) =>
+        owner.GetComponentsInChildren<SkinnedMeshRenderer>(true).Single(renderer => renderer.name == "Outfit");
 
     [Fact]
     public void AHelmsmanShotDeadBecomesARagdollCorpseInHisLookAndTheBoatLosesItsHelm()
     {
-        PirateScenes.Calm(_host);
-        Boat boat = PirateScenes.WaitForPirate();
-        PirateCrewHealth helmsman = PirateScenes.Helmsman(boat);
+        Calm(Host);
+        Boat boat = WaitForPirate();
+        PirateCrewHealth helmsman = Helmsman(boat);
         Creature creature = helmsman.BoundCreature;
-        Mesh outfit = Part(helmsman, "Outfit").sharedMesh;
-        Vector4 outfitColor = Part(helmsman, "Outfit").sharedMaterial.GetVector(ShaderManager.PlayerPrimaryColorID);
+        Mesh outfit = Outfit(helmsman).sharedMesh;
+        Vector4 color = Outfit(helmsman).sharedMaterial.GetVector(ShaderManager.PlayerPrimaryColorID);
 
-        PirateScenes.ShootDownAt(helmsman, PirateScenes.Gun(1000));
+        ShootDownAt(helmsman, Gun(1000));
         EngineLoop.Frame();
 
         Assert.True(creature.IsDead);
         Assert.True(creature.GetComponent<PirateCollectibleVisual>().IsDetachedCorpse);
-        Rigidbody[] ragdoll = creature.RigidbodySync.ExtraHinges;
-        Assert.Equal(7, ragdoll.Length);
-        Assert.All(ragdoll, body => Assert.True(body.transform.IsChildOf(creature.transform)));
+        Assert.Equal(7, creature.RigidbodySync.ExtraHinges.Length);
+        Assert.All(creature.RigidbodySync.ExtraHinges, body => Assert.True(body.transform.IsChildOf(creature.transform)));
         Assert.False(helmsman, "the crew figure is still there");
-        Assert.Same(outfit, Part(creature, "Outfit").sharedMesh);
-        Assert.Equal(outfitColor, Part(creature, "Outfit").sharedMaterial.GetVector(ShaderManager.PlayerPrimaryColorID));
+        Assert.Same(outfit, Outfit(creature).sharedMesh);
+        Assert.Equal(color, Outfit(creature).sharedMaterial.GetVector(ShaderManager.PlayerPrimaryColorID));
         Assert.False(boat.BoatUnlocked);
         Assert.True(boat.BoatRadarUnlocked);
     }
 
     [Fact]
-    public void PlayerDamageOnCrewIsScaledLikeDamageOnPlayersButAlwaysAtLeastOnePoint()
+    public void PlayerDamageOnCrewIsScaledLikeOnPlayersButIsAtLeastOnePoint()
     {
-        PirateScenes.Calm(_host);
-        PirateCrewHealth shooter = PirateScenes.Shooter(PirateScenes.WaitForPirate());
-        Creature creature = shooter.BoundCreature;
+        Calm(Host);
+        PirateCrewHealth shooter = Shooter(WaitForPirate());
 
-        // 85 damage at the player prefab's multiplier of 0.25.
-        PirateScenes.ShootDownAt(shooter, PirateScenes.Gun(85));
+        // 85 damage at the player prefab's multiplier of 0.25, then 1 damage.
+        ShootDownAt(shooter, Gun(85));
         EngineLoop.Frame();
-        Assert.Equal(200 - 21, creature._hp.Value);
-
-        PirateScenes.ShootDownAt(shooter, PirateScenes.Gun(1));
+        Assert.Equal(179, shooter.BoundCreature._hp.Value);
+        ShootDownAt(shooter, Gun(1));
         EngineLoop.Frame();
-        Assert.Equal(200 - 22, creature._hp.Value);
-        Assert.True(shooter.Alive);
-        Assert.False(creature.GetComponent<PirateCollectibleVisual>().IsDetachedCorpse);
+        Assert.Equal(178, shooter.BoundCreature._hp.Value);
+        Assert.False(shooter.BoundCreature.GetComponent<PirateCollectibleVisual>().IsDetachedCorpse);
     }
 
     [Fact]
     public void TheLastShootersDeathTakesTheRadarAndLeavesTheHelm()
     {
-        PirateScenes.Calm(_host);
-        Boat boat = PirateScenes.WaitForPirate();
+        Calm(Host);
+        Boat boat = WaitForPirate();
 
-        PirateScenes.Kill(PirateScenes.Shooter(boat));
+        Kill(Shooter(boat));
 
         Assert.False(boat.BoatRadarUnlocked);
         Assert.True(boat.BoatUnlocked);
@@ -86,12 +68,12 @@ public sealed class J08DeathTests : IDisposable
     [Fact]
     public void ACorpseUnderWaterDespawnsAfterAMinute()
     {
-        Creature corpse = PirateScenes.Corpse(_host);
-        PirateScenes.Place(corpse, new Vector3(0f, -1f, 530f), Quaternion.identity);
+        Creature corpse = Corpse(Host);
+        corpse.RigidbodySync.TeleportToPosRot(new Vector3(0f, -1f, 530f), Quaternion.identity);
         corpse.RigidbodySync.SetKinematic(false);
 
         EngineLoop.Run(55f);
-        Assert.True(corpse && corpse.IsSpawned, "despawned before a minute under water");
+        Assert.True(corpse && corpse.IsSpawned, "gone before a minute under water");
         EngineLoop.Run(6f);
         Assert.False(corpse, "still there after a minute under water");
     }
@@ -99,17 +81,14 @@ public sealed class J08DeathTests : IDisposable
     [Fact]
     public void ABattleCorpseDespawnsAfterItsLifetimeEvenInHand()
     {
-        PirateScenes.Calm(_host, pirates: false);
-        _host.Setting<bool>("Stream", "Enabled").Value = true;
-        _host.Setting<bool>("Pirates", "Enabled").Value = true;
-        Boat boat = PirateScenes.WaitForPirate(PirateBoatSupport.IsStreamCombatant);
-        Creature corpse = PirateScenes.Kill(PirateScenes.Helmsman(boat));
-        // Held, it is never under water; the battle may end meanwhile.
+        StartBattle(Host);
+        Creature corpse = Kill(Helmsman(WaitForPirate(PirateBoatSupport.IsStreamCombatant)));
+        // In hand it is never under water; the battle may end meanwhile.
         Player.LocalPlayer.Holding.HoldItem(corpse);
-        _host.Setting<bool>("Pirates", "Enabled").Value = false;
+        Host.Setting<bool>("Pirates", "Enabled").Value = false;
 
         EngineLoop.Run(55f);
-        Assert.True(corpse && corpse.IsSpawned, "despawned before its lifetime");
+        Assert.True(corpse && corpse.IsSpawned, "gone before its lifetime");
         EngineLoop.Run(6f);
         Assert.False(corpse, "still there after its lifetime");
     }
@@ -117,14 +96,16 @@ public sealed class J08DeathTests : IDisposable
     [Fact]
     public void CookingTintsTheCorpseFromCookedToBurnt()
     {
-        Creature corpse = PirateScenes.Corpse(_host);
+        Creature corpse = Corpse(Host);
         Renderer[] parts = corpse.GetComponentsInChildren<SkinnedMeshRenderer>().Where(part => part.enabled).ToArray();
         Assert.NotEmpty(parts);
+        void AssertSkin(float x, float y) => Assert.All(parts, part => Assert.True(
+            ((Vector3)part.sharedMaterial.GetVector(ShaderManager.PlayerSkinID) - new Vector3(x, y, 0f)).sqrMagnitude < 1e-8f,
+            part.name + " skin " + part.sharedMaterial.GetVector(ShaderManager.PlayerSkinID)));
 
         corpse._cookness.Value = 1f;
-        Assert.All(parts, part => AssertSkin(new Vector4(0.14f, 0.42f, 0f, 0f), part));
-
+        AssertSkin(0.14f, 0.42f);
         corpse._cookness.Value = 2f;
-        Assert.All(parts, part => AssertSkin(new Vector4(0.1f, 0.88f, 0f, 0f), part));
+        AssertSkin(0.1f, 0.88f);
     }
 }

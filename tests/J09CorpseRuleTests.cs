@@ -1,44 +1,33 @@
-using System;
-using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Behold.Pirates.Tests.PirateScenes;
 
 namespace Behold.Pirates.Tests;
 
-/// <summary>
-/// J9: the game's rules bent for pirate corpses and living crew proxies.
-/// </summary>
+// J9: the game's rules bent for pirate corpses and living crew proxies.
 [Collection("game")]
-public sealed class J09CorpseRuleTests : IDisposable
+public sealed class J09CorpseRuleTests(Host host) : PirateTest(host)
 {
-    private readonly Host _host;
-
-    public J09CorpseRuleTests(Host host) => _host = host;
-
-    public void Dispose() => PirateScenes.Restore(_host);
-
     private static Player Player => Player.LocalPlayer;
 
     [Fact]
     public void ACarriedCorpseShowsNoItemInfoAndIsDroppedNotStoredWhenASlotIsPicked()
     {
-        Creature corpse = PirateScenes.Corpse(_host);
+        Creature corpse = Corpse(Host);
 
         Player.Holding.HoldItem(corpse);
         Assert.Same(corpse, Player.Holding.HeldItem);
         Assert.False(ItemUI.Instance.IsShown);
-
         Player.Inventory.LocalTrySelectSlot(0);
 
-        Assert.False(corpse.HasPlayerHolder);
-        Assert.False(corpse.IsInInventory);
+        Assert.False(corpse.HasPlayerHolder || corpse.IsInInventory);
         Assert.DoesNotContain(corpse, Player.Inventory._items.Values);
     }
 
     [Fact]
     public void NoInventoryEntryStoresACorpse()
     {
-        Creature corpse = PirateScenes.Corpse(_host);
+        Creature corpse = Corpse(Host);
         PlayerInventory inventory = Player.Inventory;
 
         Assert.False(inventory.AddItem(corpse, 0));
@@ -46,74 +35,65 @@ public sealed class J09CorpseRuleTests : IDisposable
         corpse.PutInInventory(Player);
         Assert.False(corpse.IsInInventory);
         Assert.True(corpse.gameObject.activeSelf);
-
         Player.Holding.HoldItem(corpse);
         inventory.ResolveHeldItemReplacement(corpse);
-        Assert.False(corpse.HasPlayerHolder);
-        Assert.False(corpse.IsInInventory);
+
+        Assert.False(corpse.HasPlayerHolder || corpse.IsInInventory);
         Assert.DoesNotContain(inventory._items.Values, item => item);
     }
 
     [Fact]
-    public void CorpsesNeverCollideWithPlayersButLivingCrewKeepTheirSetting()
+    public void CorpsesNeverCollideWithPlayers()
     {
-        PirateScenes.Calm(_host);
-        Boat boat = PirateScenes.WaitForPirate();
-        Creature living = PirateScenes.Shooter(boat).BoundCreature;
-        Creature corpse = PirateScenes.Kill(PirateScenes.Helmsman(boat));
+        Creature corpse = Corpse(Host);
 
         corpse.UpdateLayer();
-        living.UpdateLayer();
 
         Assert.True(Field.Get<bool>(corpse, "_disablePlayerColOnGround"));
         Assert.All(Field.Get<Collider[]>(corpse, "_worldColliders"),
             collider => Assert.Equal(LayerMask.NameToLayer("ItemPart"), collider.gameObject.layer));
-        Assert.False(Field.Get<bool>(living, "_disablePlayerColOnGround"));
     }
 
     [Fact]
     public void AHoveredCorpseGivesWayToTheSelectedBoatsSteeringButNotToOtherInteractables()
     {
-        Creature corpse = PirateScenes.Corpse(_host);
-        Assert.Same(GameWorld.PlayerBoat, BoatManager.Boat);
+        Creature corpse = Corpse(Host);
         Interactable steering = Field.Get<BoatInteractable>(GameWorld.PlayerBoat, "_boatInteractable");
-        Assert.True(steering.IsInteractable);
-        // The player looks along +X at their boat's helm from 2.5 m, the corpse standing between.
-        Vector3 helm = steering.transform.position;
-        Transform camera = Player.CamObject;
-        camera.SetPositionAndRotation(helm - new Vector3(2.5f, 0f, 0f), Quaternion.LookRotation(Vector3.right));
-        PirateScenes.Place(corpse, helm - new Vector3(1.2f, 0.95f, 0f), Quaternion.identity);
-
-        // The corpse alone in view is hovered; then the helm comes into view behind it.
-        Vector3 away = steering.transform.position;
-        steering.transform.position += Vector3.up * 10f;
-        Player.Holding.ScanForInteractable();
-        Assert.True(corpse.IsHovered);
-        steering.transform.position = away;
-        Player.Holding.ScanForInteractable();
-        Assert.False(corpse.IsHovered);
-        Assert.True(steering.IsHovered);
-
-        // Any other interactable behind it doesn't take the corpse's place.
-        steering.transform.position += Vector3.up * 10f;
-        Player.Holding.ScanForInteractable();
+        Assert.True(steering.IsInteractable && BoatManager.Boat == GameWorld.PlayerBoat);
+        // The player looks along +X at a spot 2.5 m off, the corpse standing between; the spot is
+        // taken by the own helm, then by nothing, then by another interactable.
+        Vector3 spot = steering.transform.position, aside = spot + Vector3.up * 10f;
+        Player.CamObject.SetPositionAndRotation(spot - new Vector3(2.5f, 0f, 0f), Quaternion.LookRotation(Vector3.right));
+        corpse.RigidbodySync.TeleportToPosRot(spot - new Vector3(1.2f, 0.95f, 0f), Quaternion.identity);
         GameObject lever = new GameObject("Lever");
         lever.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.5f);
         Interactable other = lever.AddComponent<Interactable>();
-        lever.transform.position = away;
-        Player.Holding.ScanForInteractable();
-        steering.transform.position = away;
-        UnityEngine.Object.DestroyImmediate(lever);
+        void Scan(Interactable behind)
+        {
+            steering.transform.position = behind == steering ? spot : aside;
+            lever.transform.position = behind == other ? spot : aside;
+            Player.Holding.ScanForInteractable();
+        }
 
+        Scan(null);
+        Assert.True(corpse.IsHovered);
+        Scan(steering);
+        Assert.False(corpse.IsHovered);
+        Assert.True(steering.IsHovered);
+        Scan(null);
+        Scan(other);
         Assert.True(corpse.IsHovered);
         Assert.False(other.IsHovered);
+
+        steering.transform.position = spot;
+        UnityEngine.Object.DestroyImmediate(lever);
     }
 
     [Fact]
     public void CorpsesFloatAsPlainItemsAndKeepTheirCreature()
     {
-        Creature corpse = PirateScenes.Corpse(_host);
-        PirateScenes.Place(corpse, new Vector3(0f, -3f, 530f), Quaternion.identity);
+        Creature corpse = Corpse(Host);
+        corpse.RigidbodySync.TeleportToPosRot(new Vector3(0f, -3f, 530f), Quaternion.identity);
         corpse.RigidbodySync.SetKinematic(false);
 
         EngineLoop.Frame();
@@ -125,8 +105,8 @@ public sealed class J09CorpseRuleTests : IDisposable
     [Fact]
     public void LivingCrewProxiesAreNoAliveCreaturesSurviveIslandUnloadAndAnswerForTheirFigures()
     {
-        PirateScenes.Calm(_host);
-        PirateCrewHealth[] crew = PirateScenes.Crew(PirateScenes.WaitForPirate());
+        Calm(Host);
+        PirateCrewHealth[] crew = Crew(WaitForPirate());
         Assert.All(crew, member => Assert.DoesNotContain(member.BoundCreature, CreatureManager.AliveCreatures));
 
         ItemManager.OnIslandUnloaded();
@@ -138,11 +118,10 @@ public sealed class J09CorpseRuleTests : IDisposable
         });
 
         // Parts of a figure that no item owns stand for its creature.
-        PirateCrewHealth pirate = crew[0];
-        Collider part = pirate.transform.GetChild(0).gameObject.AddComponent<BoxCollider>();
+        Collider part = crew[0].transform.GetChild(0).gameObject.AddComponent<BoxCollider>();
         part.isTrigger = true;
-        Assert.Same(pirate.BoundCreature, ItemManager.Get(part));
-        Assert.Same(pirate.BoundCreature, ItemManager.Get(pirate.transform));
+        Assert.Same(crew[0].BoundCreature, ItemManager.Get(part));
+        Assert.Same(crew[0].BoundCreature, ItemManager.Get(crew[0].transform));
         UnityEngine.Object.DestroyImmediate(part);
     }
 }

@@ -26,9 +26,9 @@ public sealed class J10SaveTests
     {
         foreach (Creature old in Corpses())
             Server.Instance.Despawn(old.gameObject);
-        Boat boat = Sea.WaitForPirate(_host);
+        Boat boat = PirateScenes.Chase(_host);
         EngineLoop.Run(0.5f);
-        foreach (PirateCrewHealth member in Sea.Crew(boat))
+        foreach (PirateCrewHealth member in PirateScenes.Crew(boat))
             member.BoundCreature.ServerChangeHp(-10000);
         _host.Setting<bool>("Pirates", "Enabled").Value = false;
         EngineLoop.Run(1.5f);
@@ -62,7 +62,7 @@ public sealed class J10SaveTests
         Assert.Empty(Corpses());
         SaveManager.Instance.SelectServer("j10-corpses");
         SaveManager.Instance.LoadServer();
-        Assert.True(Sea.RunUntil(() => Corpses().Length == corpses.Length, 1f));
+        Assert.True(PirateScenes.RunUntil(() => Corpses().Length == corpses.Length, 1f));
 
         Dictionary<int, PirateCollectibleVisual> after = Looks();
         Assert.Equal(before.Keys.OrderBy(seed => seed), after.Keys.OrderBy(seed => seed));
@@ -83,20 +83,20 @@ public sealed class J10SaveTests
         Assert.Equal(pose.Length, restoredPose.Length);
         Assert.All(pose.Zip(restoredPose), pair => Assert.True(Vector3.Distance(pair.First, pair.Second) < 0.3f));
         Player.LocalPlayer.Holding.HoldItem(null);
-        Sea.Calm(_host);
+        PirateScenes.Calm(_host);
     }
 
     [Fact]
     public void VanillaItemsStayInTheVanillaSaveAndADeletedServerLeavesNoCustomItems()
     {
-        Sea.Calm(_host);
+        PirateScenes.Calm(_host);
         Item prefab = Prefabs.Make<Item>("Save Lantern");
         ItemFishRegistry.RegisterItem("save.lantern", prefab);
         Item lantern = UnityEngine.Object.Instantiate(prefab);
         Server.Instance.Spawn(lantern.gameObject);
         PlayerInventory inventory = Player.LocalPlayer.Inventory;
         inventory.AddItem(lantern, 1);
-        Sea.Carry("gold bar", 0);
+        PirateScenes.Carry("gold bar", 0);
 
         SaveManager.Instance.CreateServer("j10-rules");
         SaveManager.Instance.SaveServer();
@@ -114,6 +114,6 @@ public sealed class J10SaveTests
         SaveManager.Instance.LoadServer();
         EngineLoop.Run(0.2f);
         Assert.False(inventory._items.ContainsKey(1));
-        Sea.Calm(_host);
+        PirateScenes.Calm(_host);
     }
 }

@@ -1,31 +1,22 @@
-using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Behold.Pirates.Tests.PirateScenes;
 
 namespace Behold.Pirates.Tests;
 
-/// <summary>
-/// J14: the synced velocity of an item goes to its moving bodies, never to kinematic ones.
-/// </summary>
+// J14: an item's synced velocity goes to its moving bodies, never to kinematic ones.
 [Collection("game")]
-public sealed class J14VelocityTests : IDisposable
+public sealed class J14VelocityTests(Host host) : PirateTest(host)
 {
-    private readonly Host _host;
-
-    public J14VelocityTests(Host host) => _host = host;
-
-    public void Dispose() => PirateScenes.Restore(_host);
-
     [Fact]
     public void ACorpseDroppedOnTheMoveKeepsTheVelocityItWasCarriedWith()
     {
-        Creature corpse = PirateScenes.Corpse(_host);
-        Player player = Player.LocalPlayer;
-        player.Holding.HoldItem(corpse);
+        Creature corpse = Corpse(Host);
+        Player.LocalPlayer.Holding.HoldItem(corpse);
         for (int frame = 0; frame < 10; frame++)
         {
-            player.Transform.position += new Vector3(0.2f, 0f, 0f);
+            Player.LocalPlayer.Transform.position += new Vector3(0.2f, 0f, 0f);
             EngineLoop.Frame();
         }
         Vector3 carried = corpse.RigidbodySync.FakeVelocity;
@@ -33,32 +24,29 @@ public sealed class J14VelocityTests : IDisposable
 
         corpse.Drop(false, default, default);
 
-        Assert.Equal(carried, corpse.Rig.linearVelocity);
-        Assert.All(corpse.RigidbodySync.ExtraHinges, body => Assert.Equal(carried, body.linearVelocity));
+        Assert.All(corpse.RigidbodySync.ExtraHinges.Append(corpse.Rig), body => Assert.Equal(carried, body.linearVelocity));
     }
 
     [Fact]
     public void KinematicBodiesKeepTheirOwnVelocity()
     {
-        Creature corpse = PirateScenes.Corpse(_host);
-        corpse.RigidbodySync.SetKinematic(false);
-        Rigidbody[] limbs = corpse.RigidbodySync.ExtraHinges;
-        Rigidbody frozen = limbs[0];
-        frozen.isKinematic = true;
-        corpse.Rig.isKinematic = true;
-        Vector3 own = new Vector3(0f, 0f, 3f);
-        frozen.linearVelocity = corpse.Rig.linearVelocity = own;
-        Vector3 synced = new Vector3(2f, 0f, 0f);
-        Field.Set(corpse.RigidbodySync, "_fakeVelocity", synced);
+        Creature corpse = Corpse(Host);
+        RigidbodySync sync = corpse.RigidbodySync;
+        sync.SetKinematic(false);
+        Rigidbody[] frozen = { corpse.Rig, sync.ExtraHinges[0] }, moving = sync.ExtraHinges.Skip(1).ToArray();
+        Vector3 own = new Vector3(0f, 0f, 3f), synced = new Vector3(2f, 0f, 0f);
+        foreach (Rigidbody body in frozen)
+        {
+            body.isKinematic = true;
+            body.linearVelocity = own;
+        }
+        Field.Set(sync, "_fakeVelocity", synced);
 
-        corpse.RigidbodySync.InheritFakeVel();
-        Assert.Equal(own, frozen.linearVelocity);
-        Assert.Equal(own, corpse.Rig.linearVelocity);
-        Assert.All(limbs.Skip(1), limb => Assert.Equal(synced, limb.linearVelocity));
-
-        corpse.RigidbodySync.ZeroVelocity();
-        Assert.Equal(own, frozen.linearVelocity);
-        Assert.Equal(own, corpse.Rig.linearVelocity);
-        Assert.All(limbs.Skip(1), limb => Assert.Equal(Vector3.zero, limb.linearVelocity));
+        sync.InheritFakeVel();
+        Assert.All(frozen, body => Assert.Equal(own, body.linearVelocity));
+        Assert.All(moving, body => Assert.Equal(synced, body.linearVelocity));
+        sync.ZeroVelocity();
+        Assert.All(frozen, body => Assert.Equal(own, body.linearVelocity));
+        Assert.All(moving, body => Assert.Equal(Vector3.zero, body.linearVelocity));
     }
 }

@@ -1,26 +1,21 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
 
 namespace Behold.Pirates.Tests;
 
-/// <summary>
-/// Scenes for the death, corpse, projectile, riding and audio tests: a known world, a pirate boat
-/// from the encounter, its crew, and shots fired the way the game fires them.
-/// </summary>
+// A known world, a pirate boat from the encounter with its crew, and shots as the game adds them.
 internal static class PirateScenes
 {
     public static PirateEncounterController Encounter =>
         UnityEngine.Object.FindObjectsByType<PirateEncounterController>(FindObjectsInactive.Include).Single();
 
-    /// <summary>
-    /// No pirates and no corpses, chase mode, the local player alive with empty hands on their boat.
-    /// Pirates stay disabled until <paramref name="pirates"/> asks for them.
-    /// </summary>
-    public static void Calm(Host host, bool pirates = true, int seed = 7)
+    // Chase mode, no pirates, corpses, shots or cargo; the local player alive, empty-handed, on their boat.
+    public static void Calm(Host host, bool pirates = true)
     {
-        UnityEngine.Random.InitState(seed);
+        UnityEngine.Random.InitState(7);
         host.Setting<bool>("Stream", "Enabled").Value = false;
         host.Setting<bool>("Pirates", "Enabled").Value = false;
         EngineLoop.Run(1.1f);
@@ -29,26 +24,53 @@ internal static class PirateScenes
             if (creature.IsSpawned && PirateCollectibleSupport.IsPirateProxy(creature))
                 Server.Instance.Despawn(creature.gameObject);
         Player player = Player.LocalPlayer;
-        if (player.Holding.HeldItem)
-            player.Holding.HeldItem.Drop(false, default, default);
-        foreach (Item item in player.Inventory._items.Values.ToArray())
+        foreach (Item item in player.Inventory._items.Values.Append(player.Holding.HeldItem).ToArray())
             if (item) Server.Instance.Despawn(item.gameObject);
+        foreach (RigidbodySync cargo in GameWorld.PlayerBoat.BoatTrigger.ItemsOnBoat.ToArray())
+            if (cargo && cargo.IsSpawned) Server.Instance.Despawn(cargo.gameObject);
         player.Inventory._items.Clear();
         player.Vitals.Health = 100;
         player.CamObject.localPosition = new Vector3(0f, 1.6f, 0f);
         player.CamObject.localRotation = Quaternion.identity;
         player.Transform.SetPositionAndRotation(Host.SeaPosition, Quaternion.identity);
+        Boat.WantToDrive = false;
         EngineLoop.Frame();
-        if (pirates)
-            host.Setting<bool>("Pirates", "Enabled").Value = true;
+        host.Setting<bool>("Pirates", "Enabled").Value = pirates;
     }
 
-    /// <summary>
-    /// Leaves the world as every test expects it: player alive, chase mode, pirates enabled.
-    /// </summary>
-    public static void Restore(Host host)
+    public static Dictionary<Boat, int> ActiveBoats =>
+        Field.Get<Dictionary<Boat, int>>(Encounter, "_activePirateBoats").Where(pair => pair.Key)
+            .ToDictionary(pair => pair.Key, pair => pair.Value);
+
+    // The player and their boat, moved together.
+    public static void MoveTo(Vector3 position)
+    {
+        Player.LocalPlayer.Transform.position = position;
+        GameWorld.PlayerBoat.HiddenPhysicsRig.position = new Vector3(position.x, 0f, position.z);
+    }
+
+    // Something of worth for the local player to carry.
+    public static void Carry(string spawnName, byte slot = 0)
+    {
+        Item item = UnityEngine.Object.Instantiate(GameInfo.GetSpawnable(spawnName));
+        Server.Instance.Spawn(item.gameObject);
+        Player.LocalPlayer.Inventory.AddItem(item, slot);
+    }
+
+    // A chase: the player at sea with gold draws a pirate.
+    public static Boat Chase(Host host)
+    {
+        Calm(host);
+        Carry("gold bar");
+        return WaitForPirate();
+    }
+
+    public static float Flat(Vector3 from, Vector3 to) => new Vector2(to.x - from.x, to.z - from.z).magnitude;
+
+    public static void StartBattle(Host host)
     {
         Calm(host, pirates: false);
+        host.Setting<bool>("Stream", "Enabled").Value = true;
         host.Setting<bool>("Pirates", "Enabled").Value = true;
     }
 
@@ -59,9 +81,7 @@ internal static class PirateScenes
         return condition();
     }
 
-    /// <summary>
-    /// Waits for the encounter's first boat and for its crew to be bound to their creatures.
-    /// </summary>
+    // The first pirate boat (that which accepts) once its crew are bound to their creatures.
     public static Boat WaitForPirate(Func<Boat, bool> which = null)
     {
         Boat boat = null;
@@ -81,9 +101,7 @@ internal static class PirateScenes
 
     public static PirateCrewHealth Shooter(Boat boat) => Crew(boat).First(crew => crew.IsShooter);
 
-    /// <summary>
-    /// A gun's shot data, copied with another damage and no drop, as a heavier gun of the game.
-    /// </summary>
+    // The sniper rifle's shot data with another damage and no drop; a pirate's has no weapon.
     public static WeaponInfo Gun(int damage, bool pirate = false)
     {
         WeaponInfo info = UnityEngine.Object.Instantiate(((Weapon)GameInfo.GetSpawnable("sniperrifle")).WeaponInfo);
@@ -94,16 +112,6 @@ internal static class PirateScenes
         return info;
     }
 
-    /// <summary>
-    /// The local player's shot, as the game adds it: straight down at 300 m/s from above the crew
-    /// member's head, through the hitbox into the deck under its feet.
-    /// </summary>
-    public static Projectile ShootDownAt(PirateCrewHealth crew, WeaponInfo gun, uint id = 1, bool fromNpc = false)
-    {
-        Vector3 from = crew.Hitbox.bounds.center + Vector3.up * 1.5f;
-        return Shoot(from, Vector3.down, gun, id, fromNpc, isLocal: id < 3000000000u);
-    }
-
     public static Projectile Shoot(Vector3 from, Vector3 direction, WeaponInfo gun, uint id, bool fromNpc = false,
         bool isLocal = false, float speed = 300f)
     {
@@ -112,9 +120,10 @@ internal static class PirateScenes
         return ProjectileManager.Instance.Projectiles.Last(projectile => projectile.Id == id);
     }
 
-    /// <summary>
-    /// Kills a crew member with one shot of the local player's and returns its creature.
-    /// </summary>
+    // A shot straight down through the crew member into the deck; below pirate ids it is the local player's.
+    public static Projectile ShootDownAt(PirateCrewHealth crew, WeaponInfo gun, uint id = 1) =>
+        Shoot(crew.Hitbox.bounds.center + Vector3.up * 1.5f, Vector3.down, gun, id, isLocal: id < 3000000000u);
+
     public static Creature Kill(PirateCrewHealth crew)
     {
         Creature creature = crew.BoundCreature;
@@ -124,9 +133,7 @@ internal static class PirateScenes
         return creature;
     }
 
-    /// <summary>
-    /// A pirate corpse, lying still (kinematic) wherever the test puts it, the pirates gone.
-    /// </summary>
+    // A helmsman's corpse, held still (kinematic), the pirates gone.
     public static Creature Corpse(Host host)
     {
         Calm(host);
@@ -136,11 +143,12 @@ internal static class PirateScenes
         corpse.RigidbodySync.SetKinematic(true);
         return corpse;
     }
+}
 
-    public static void Place(Item item, Vector3 position, Quaternion rotation)
-    {
-        item.RigidbodySync.TeleportToPosRot(position, rotation);
-        foreach (Rigidbody body in item.RigidbodySync.ExtraHinges)
-            body.linearVelocity = body.angularVelocity = Vector3.zero;
-    }
+// The tests of these jobs set up their own scene and leave the calm world behind.
+public abstract class PirateTest(Host host) : IDisposable
+{
+    protected Host Host => host;
+
+    public void Dispose() => PirateScenes.Calm(host);
 }
