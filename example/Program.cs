@@ -37,7 +37,7 @@ internal static class Program
         Console.WriteLine($"  pirate boats at sea:   {UnityEngine.Object.FindObjectsByType<Boat>(FindObjectsInactive.Exclude).Count(boat => boat.name.Contains("Pirate") || boat.name.Contains("Reinforcement"))}");
         Console.WriteLine($"  shots fired:           {ProjectileManager.Instance.ShotsAdded} ({ProjectileManager.Instance.Hits} hits, {ProjectileManager.Instance.WaterHits} in the water)");
         Console.WriteLine($"  crew alive / dead:     {crew.Count(creature => !creature.IsDead)} / {crew.Count(creature => creature.IsDead)}");
-        Console.WriteLine($"  corpses in the world:  {Corpses()} ({corpsesBefore} when the world loaded)");
+        Console.WriteLine($"  corpses in the world:  {Corpses()} ({corpsesBefore} right after loading)");
         Console.WriteLine($"  local player health:   {Player.LocalPlayer.Vitals.Health}");
         if (save != null)
         {
