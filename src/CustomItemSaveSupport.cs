@@ -64,7 +64,7 @@ namespace Behold.Pirates
             {
                 // Held and stored items are saved with their player, and living crew proxies
                 // come back with their boat, not from the save.
-                if (!TryGetSaveKey(item, out string key) || item.HasPlayerHolder || item.IsInInventory ||
+                if (!item.IsSpawned || !TryGetSaveKey(item, out string key) || item.HasPlayerHolder || item.IsInInventory ||
                     PirateCollectibleSupport.IsPirateProxy(item) && !PirateCollectibleSupport.IsPirateCorpse(item))
                 {
                     continue;

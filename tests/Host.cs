@@ -28,10 +28,15 @@ public sealed class Host
         Paths.ConfigPath = Path.Combine(Folder, "config");
         Application.persistentDataPath = Path.Combine(Folder, "data");
         Plugin = (Plugin)Chainloader.LoadPlugins(typeof(Plugin).Assembly).Single();
+        // Another plug-in's fish, registered before the game's catalog exists.
+        EarlyFish = Prefabs.Make<Creature>("Early Fish", worth: 0);
+        ItemFishRegistry.RegisterFish("tests.early-fish", EarlyFish, 1f);
         GameWorld.Build(SeaPosition);
     }
 
     public Plugin Plugin { get; }
+
+    public Creature EarlyFish { get; }
 
     /// <summary>
     /// The plug-in's own entry: binding a bound key returns it.

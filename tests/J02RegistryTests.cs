@@ -39,7 +39,7 @@ public sealed class J02RegistryTests
         Assert.DoesNotContain(Field.Get<List<ItemInfoWeight>>(worm, "_itemWeights"), weight => weight.fishable == fishable);
         // The journal keeps ordinary creatures before bosses, each by worth: the 35 eel after the 30 fish.
         List<Creature> journal = Field.Get<List<Creature>>(typeof(GameInfo), "_allCreatures");
-        Assert.Equal(new[] { "Fish", "Registry Eel", "Sea Serpent" }, journal.Select(creature => creature.name));
+        Assert.Equal(new[] { "Early Fish", "Fish", "Registry Eel", "Sea Serpent" }, journal.Select(creature => creature.name));
 
         // A catalog and a network manager that come up later get them too, the fish counted once.
         GameObject original = FindGameInfo();

@@ -1,4 +1,5 @@
 using FishNet;
+using UnityEngine;
 using Xunit;
 
 namespace Behold.Pirates.Tests;
@@ -6,8 +7,11 @@ namespace Behold.Pirates.Tests;
 [Collection("game")]
 public sealed class J03PirateItemTests
 {
+    private readonly Host _host;
+
     public J03PirateItemTests(Host host)
     {
+        _host = host;
     }
 
     [Fact]
@@ -16,6 +20,9 @@ public sealed class J03PirateItemTests
         Assert.True(ItemFishRegistry.TryGetItem("behold.pirates.pirate", out Item item));
         Creature pirate = Assert.IsType<Creature>(item);
         Assert.Equal(CreatureBossType.None, pirate.BossType);
+        // A fish another plug-in registered before the catalog sorts first, yet the template is the game's own creature.
+        Assert.Same(_host.EarlyFish, GameInfo.GetCreature(0));
+        Assert.NotNull(Field.Get<Collider>(pirate, "_pickUpCollider"));
         Assert.Same(pirate, GameInfo.GetSpawnable("behold.pirates.pirate"));
         Assert.True(pirate.ExcludeFromJournal);
         Assert.Equal(PirateCollectibleSupport.PirateWorth, pirate.DefaultWorth);

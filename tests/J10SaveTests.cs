@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -89,14 +90,16 @@ public sealed class J10SaveTests
     [Fact]
     public void VanillaItemsStayInTheVanillaSaveAndADeletedServerLeavesNoCustomItems()
     {
-        PirateScenes.Calm(_host);
+        // Of two corpses, one is despawned in the frame of the save: Destroy waits for the frame's end, yet it is not written.
+        Creature[] corpses = MakeCorpses();
+        Assert.Equal(2, corpses.Length);
+        Server.Instance.Despawn(corpses[0].gameObject);
         Item prefab = Prefabs.Make<Item>("Save Lantern");
         ItemFishRegistry.RegisterItem("save.lantern", prefab);
         Item lantern = UnityEngine.Object.Instantiate(prefab);
         Server.Instance.Spawn(lantern.gameObject);
         PlayerInventory inventory = Player.LocalPlayer.Inventory;
         inventory.AddItem(lantern, 1);
-        PirateScenes.Carry("gold bar", 0);
 
         SaveManager.Instance.CreateServer("j10-rules");
         SaveManager.Instance.SaveServer();
@@ -104,6 +107,7 @@ public sealed class J10SaveTests
         Assert.Contains("goldbar", File.ReadAllText(SaveManager.CurrentServerPath));
         Assert.Contains("save.lantern", File.ReadAllText(custom));
         Assert.DoesNotContain("goldbar", File.ReadAllText(custom));
+        Assert.Single(Regex.Matches(File.ReadAllText(custom), PirateCollectibleSupport.PirateItemKey));
         Assert.Same(lantern, inventory._items[1]);
 
         Server.Instance.Despawn(lantern.gameObject);
