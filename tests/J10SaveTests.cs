@@ -91,6 +91,7 @@ public sealed class J10SaveTests
     public void VanillaItemsStayInTheVanillaSaveAndADeletedServerLeavesNoCustomItems()
     {
         // Of two corpses, one is despawned in the frame of the save: Destroy waits for the frame's end, yet it is not written.
+        // The chase leaves a gold bar, a vanilla item, in the player's first slot.
         Creature[] corpses = MakeCorpses();
         Assert.Equal(2, corpses.Length);
         Server.Instance.Despawn(corpses[0].gameObject);
