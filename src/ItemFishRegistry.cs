@@ -82,6 +82,7 @@ namespace Behold.Pirates
             // The fishable must point at the prefab before registration, because bait weights
             // reference the fishable, not the item.
             FishableItemField.SetValue(fishable, prefab);
+            int registeredCount = ItemsByKey.Count;
             try
             {
                 RegisterItemCore(key, prefab, displayName, networkCollectionId, fishable, catchWeight, baitNames);
@@ -89,8 +90,10 @@ namespace Behold.Pirates
             catch
             {
                 // On a failed registration the created fishable is destroyed, so nothing is left
-                // holding a reference to the prefab.
-                UnityEngine.Object.Destroy(fishable);
+                // holding a reference to the prefab. A registration stored before an apply step
+                // failed keeps its fishable, since its bait weights still point at it.
+                if (ItemsByKey.Count == registeredCount)
+                    UnityEngine.Object.Destroy(fishable);
                 throw;
             }
             return fishable;

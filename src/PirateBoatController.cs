@@ -811,8 +811,9 @@ internal sealed class PirateBoatController : MonoBehaviour
     {
         var helmsmanAlive = HasLivingHelmsman();
 
-        // Pursuit needs both an open-ocean player and a driver plus at least one free shooter.
-        if (oceanTarget && CanFightWithDriver())
+        // Pursuit needs both an open-ocean player and a driver plus at least one free shooter, or
+        // a lone helmsman with the player inside the attack orbit.
+        if (oceanTarget && (CanFightWithDriver() || IsLoneHelmsmanInFiringPosition(oceanTarget)))
         {
             ResumePursuit();
             return;
@@ -944,6 +945,9 @@ internal sealed class PirateBoatController : MonoBehaviour
         _retreatStartPosition = _boat.HiddenPhysicsRig.position;
         foreach (var shooter in _shooters)
         {
+            // An abandoned reload still refills the magazine, so no shot leaves it empty.
+            if (shooter.IsReloading)
+                shooter.Ammo = shooter.Weapon.MagazineSize;
             shooter.IsReloading = false;
             // An infinite next-shot time stops all fire during the retreat, with reloads
             // abandoned, until ResumePursuit sets new times.

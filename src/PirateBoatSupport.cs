@@ -137,7 +137,7 @@ internal static class PirateBoatSupport
         {
             // Do not restore BoatManager to the pirate itself. In some disconnect
             // stages that leaves the local player selecting a boat Unity has destroyed.
-            var previousBoat = BoatManager.Boat;
+            var previousBoat = BoatManager.Boat == boat ? null : BoatManager.Boat;
             // The pirate is selected briefly so SetBoat(false) and SetLocalPlayerOnBoat act on the
             // pirate and not on the player's main boat.
             SelectPirateBoatForLocalPlayer(boat);

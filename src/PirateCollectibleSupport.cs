@@ -408,8 +408,8 @@ namespace Behold.Pirates
         private static Vector3 ReadPlayerColor(Renderer renderer, int property)
         {
             if (!renderer) return Vector3.zero;
-            // Reading renderer.material gives a per-renderer material instance in Unity.
-            Material material = renderer.material;
+            // The shared material is read, since renderer.material would make a per-renderer copy.
+            Material material = renderer.sharedMaterial;
             return material && material.HasProperty(property)
                 ? (Vector3)material.GetVector(property)
                 : Vector3.zero;

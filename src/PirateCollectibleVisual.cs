@@ -266,9 +266,11 @@ internal sealed class PirateCollectibleVisual : MonoBehaviour
                         state.OriginalColors[property] = material.GetVector(property);
                 }
                 // Only materials with player colour properties are kept, so a palette-only
-                // material is never tinted.
+                // material is never tinted and its palette copy is destroyed.
                 if (state.OriginalColors.Count > 0)
                     _cookMaterials.Add(state);
+                else if (state.CookedPalette)
+                    Destroy(state.CookedPalette);
             }
         }
     }

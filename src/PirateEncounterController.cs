@@ -872,8 +872,8 @@ namespace Behold.Pirates
             if (motors == null || motorIndex >= motors.Count)
                 return 0;
             // Fallback for tiers the shop did not list: 100 per tier before normalizing, e.g. tier
-            // 2 gives 200.
-            return SaturatingMultiply(FallbackMotorWorthPerTier, motorIndex);
+            // 2 gives 200, normalized to 158.
+            return NormalizeWorth(SaturatingMultiply(FallbackMotorWorthPerTier, motorIndex));
         }
 
         private static void RefreshMotorWorths()

@@ -58,4 +58,25 @@ public sealed class J06BoatAiTests
         Assert.True(PirateScenes.RunUntil(() => !boat, 46f));
         PirateScenes.Calm(_host);
     }
+
+    [Fact]
+    public void ALoneHelmsmanWithThePlayerInsideTheOrbitHoldsAndFires()
+    {
+        Boat boat = PirateScenes.Chase(_host);
+        PirateBoatController controller = boat.GetComponent<PirateBoatController>();
+        Player.LocalPlayer.Vitals.Health = 1000000;
+        // The player comes alongside, well inside the attack orbit.
+        Vector3 alongside = boat.HiddenPhysicsRig.position + boat.VisualBoat.right * Field.Get<float>(controller, "_orbitRadius") * 0.5f;
+        PirateScenes.MoveTo(new Vector3(alongside.x, 1f, alongside.z));
+
+        foreach (PirateCrewHealth shooter in PirateScenes.Crew(boat).Where(member => member.IsShooter))
+            shooter.BoundCreature.ServerChangeHp(-10000);
+        EngineLoop.Frame();
+        int shots = ProjectileManager.Instance.ShotsAdded;
+
+        Assert.True(PirateScenes.RunUntil(() => ProjectileManager.Instance.ShotsAdded > shots, 10f), "the lone helmsman never fired");
+        Assert.False(controller.IsRetreating);
+        Assert.Equal(0f, (float)boat._driverYInput.Value);
+        PirateScenes.Calm(_host);
+    }
 }

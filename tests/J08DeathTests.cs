@@ -108,4 +108,22 @@ public sealed class J08DeathTests(Host host) : PirateTest(host)
         corpse._cookness.Value = 2f;
         AssertSkin(0.1f, 0.88f);
     }
+
+    [Fact]
+    public void APaletteOnlyPartOfACorpseKeepsNoPaletteCopy()
+    {
+        Calm(Host);
+        PirateCrewHealth helmsman = Helmsman(WaitForPirate());
+        Material paletteOnly = new Material(Shader.Find("Standard"));
+        paletteOnly.SetTexture("_Colors", new Texture2D(4, 4));
+        GameObject part = new GameObject("Palette Only");
+        part.transform.SetParent(helmsman.BoundCreature.transform, false);
+        part.AddComponent<MeshRenderer>().sharedMaterial = paletteOnly;
+        int textures = Resources.FindObjectsOfTypeAll<Texture2D>().Length;
+
+        Kill(helmsman);
+        EngineLoop.Frame();
+
+        Assert.Equal(textures, Resources.FindObjectsOfTypeAll<Texture2D>().Length);
+    }
 }

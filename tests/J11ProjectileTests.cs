@@ -108,7 +108,7 @@ public sealed class J11ProjectileTests(Host host) : PirateTest(host)
         void ShootAtLegs(uint id)
         {
             Bounds body = crew.Hitbox.bounds;
-            Vector3 from = new Vector3(body.center.x, 0.3f, body.center.z - 12.5f);
+            Vector3 from = new Vector3(body.center.x, 0.1f, body.center.z - 12.5f);
             Vector3 direction = new Vector3(body.center.x, body.min.y + 0.2f, body.center.z) - from;
             Assert.True(Physics.Raycast(from, direction, out RaycastHit first, 20f, LayerMask.GetMask("Boat")) &&
                         first.transform.IsChildOf(GameWorld.PlayerBoat.transform), "the shot would miss the player's hull");

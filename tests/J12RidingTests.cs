@@ -97,4 +97,43 @@ public sealed class J12RidingTests(Host host) : PirateTest(host)
         Assert.Equal(Vector3.zero, Impulse(GameWorld.PlayerBoat));
         Assert.All(Crew(boat), crew => Assert.Equal(200, crew.BoundCreature._hp.Value));
     }
+
+    [Fact]
+    public void AHitOnAPirateBoatWithNoBoatSelectedLeavesTheOwnBoatSelected()
+    {
+        Calm(Host);
+        Boat boat = Board();
+
+        // Riding with no boat selected: the movement step, then a punch at the pirate hull.
+        BoatManager.SetBoat(null, null);
+        EngineLoop.Frame();
+        Assert.Same(GameWorld.PlayerBoat, BoatManager.Boat);
+        BoatManager.SetBoat(null, null);
+        PunchAt(boat, new Vector3(0f, 0.5f, 0.8f));
+        Assert.Same(GameWorld.PlayerBoat, BoatManager.Boat);
+
+        // From the player's own boat, a shot into the pirate boat's side.
+        Player.Transform.position = GameWorld.PlayerBoat.VisualBoat.TransformPoint(new Vector3(0f, 0.55f, 0f));
+        EngineLoop.Frame();
+        BoatManager.SetBoat(null, null);
+        Vector3 from = boat.VisualBoat.TransformPoint(new Vector3(0f, 0.2f, 5f));
+        Shoot(from, boat.VisualBoat.TransformPoint(new Vector3(0f, 0.2f, 0f)) - from, Gun(10), 14, isLocal: true);
+        EngineLoop.Frame();
+        Assert.Same(GameWorld.PlayerBoat, BoatManager.Boat);
+    }
+
+    [Fact]
+    public void APirateBoatDespawnedWhileRiddenAndSelectedHandsTheSelectionBack()
+    {
+        Calm(Host);
+        Boat boat = Board();
+        PirateBoatSupport.SelectPirateBoatForLocalPlayer(boat);
+
+        Host.Setting<bool>("Pirates", "Enabled").Value = false;
+        EngineLoop.Run(1.1f);
+
+        Assert.False(boat, "the pirate boat is still there");
+        Assert.False(Player.Movement.OnBoat || PirateBoatSupport.IsLocalRidingPirate);
+        Assert.Same(GameWorld.PlayerBoat, BoatManager.Boat);
+    }
 }
