@@ -6,11 +6,11 @@ using Xunit;
 namespace Behold.Pirates.Tests;
 
 [Collection("game")]
-public sealed class J04ChaseTests
+public sealed class ChaseTests
 {
     private readonly Host _host;
 
-    public J04ChaseTests(Host host) => _host = host;
+    public ChaseTests(Host host) => _host = host;
 
     [Fact]
     public void APlayerAtSeaWithWorthDrawsAFleet250MetresOutWhichReinforcesOnlyAfter30SecondsAndLeavesWhenDisabled()

@@ -7,9 +7,9 @@ using static Behold.Pirates.Tests.PirateScenes;
 
 namespace Behold.Pirates.Tests;
 
-// J13: a pirate boat's motor sounds, and pirate gunfire through a pool of voices.
+// A pirate boat's motor sounds, and pirate gunfire through a pool of voices.
 [Collection("game")]
-public sealed class J13AudioTests(Host host) : PirateTest(host)
+public sealed class AudioTests(Host host) : PirateTest(host)
 {
     private static PirateGunshotAudio Gunshots => Encounter.GetComponent<PirateGunshotAudio>();
 

@@ -7,11 +7,11 @@ using Xunit;
 namespace Behold.Pirates.Tests;
 
 [Collection("game")]
-public sealed class J05StreamBattleTests
+public sealed class StreamBattleTests
 {
     private readonly Host _host;
 
-    public J05StreamBattleTests(Host host) => _host = host;
+    public StreamBattleTests(Host host) => _host = host;
 
     [Fact]
     public void TwoFleetsFightBeyondTheBoundaryTheTrailingOneReinforcesAndEmptiedFleetsGetMatchedBoats()

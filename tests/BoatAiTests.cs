@@ -6,11 +6,11 @@ using Xunit;
 namespace Behold.Pirates.Tests;
 
 [Collection("game")]
-public sealed class J06BoatAiTests
+public sealed class BoatAiTests
 {
     private readonly Host _host;
 
-    public J06BoatAiTests(Host host) => _host = host;
+    public BoatAiTests(Host host) => _host = host;
 
     [Fact]
     public void APirateClosesInFiresWithinRangeEmptiesAndReloadsHandsTheHelmOnRetreatsAndSinks()

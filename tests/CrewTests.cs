@@ -5,11 +5,11 @@ using Xunit;
 namespace Behold.Pirates.Tests;
 
 [Collection("game")]
-public sealed class J07CrewTests
+public sealed class CrewTests
 {
     private readonly Host _host;
 
-    public J07CrewTests(Host host) => _host = host;
+    public CrewTests(Host host) => _host = host;
 
     [Fact]
     public void APirateBoatCarriesAHelmsmanAndArmedShootersWithHitboxesHealthAndBoundCreatures()

@@ -10,11 +10,11 @@ using Xunit;
 namespace Behold.Pirates.Tests;
 
 [Collection("game")]
-public sealed class J01StartTests
+public sealed class StartTests
 {
     private readonly Host _host;
 
-    public J01StartTests(Host host) => _host = host;
+    public StartTests(Host host) => _host = host;
 
     [Fact]
     public void LoaderStartsThePluginWithItsSettingsPatchesAndParts()

@@ -5,11 +5,11 @@ using Xunit;
 namespace Behold.Pirates.Tests;
 
 [Collection("game")]
-public sealed class J03PirateItemTests
+public sealed class PirateItemTests
 {
     private readonly Host _host;
 
-    public J03PirateItemTests(Host host)
+    public PirateItemTests(Host host)
     {
         _host = host;
     }

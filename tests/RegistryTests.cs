@@ -10,9 +10,9 @@ using Xunit;
 namespace Behold.Pirates.Tests;
 
 [Collection("game")]
-public sealed class J02RegistryTests
+public sealed class RegistryTests
 {
-    public J02RegistryTests(Host host)
+    public RegistryTests(Host host)
     {
     }
 

@@ -8,11 +8,11 @@ using Xunit;
 namespace Behold.Pirates.Tests;
 
 [Collection("game")]
-public sealed class J10SaveTests
+public sealed class SaveTests
 {
     private readonly Host _host;
 
-    public J10SaveTests(Host host) => _host = host;
+    public SaveTests(Host host) => _host = host;
 
     private static Creature[] Corpses() => UnityEngine.Object.FindObjectsByType<Creature>(FindObjectsInactive.Exclude)
         .Where(creature => creature.IsSpawned && PirateCollectibleSupport.IsPirateCorpse(creature)).ToArray();

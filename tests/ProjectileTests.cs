@@ -6,9 +6,9 @@ using static Behold.Pirates.Tests.PirateScenes;
 
 namespace Behold.Pirates.Tests;
 
-// J11: pirate projectiles in the game's projectile manager, as far as the host runs them.
+// Pirate projectiles in the game's projectile manager, as far as the host runs them.
 [Collection("game")]
-public sealed class J11ProjectileTests(Host host) : PirateTest(host)
+public sealed class ProjectileTests(Host host) : PirateTest(host)
 {
     private const uint PirateId = 3000000000u, CrimsonId = 3500000000u, AzureId = 3900000000u;
 

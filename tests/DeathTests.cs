@@ -5,10 +5,10 @@ using static Behold.Pirates.Tests.PirateScenes;
 
 namespace Behold.Pirates.Tests;
 
-// J8: crew shot dead become ragdoll corpses in their look; the boat loses helm or radar;
+// Crew shot dead become ragdoll corpses in their look; the boat loses helm or radar;
 // corpses time out under water or after a battle's lifetime; cooking tints them.
 [Collection("game")]
-public sealed class J08DeathTests(Host host) : PirateTest(host)
+public sealed class DeathTests(Host host) : PirateTest(host)
 {
     private static SkinnedMeshRenderer Outfit(Component owner) =>
         owner.GetComponentsInChildren<SkinnedMeshRenderer>(true).Single(renderer => renderer.name == "Outfit");

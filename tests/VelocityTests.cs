@@ -5,9 +5,9 @@ using static Behold.Pirates.Tests.PirateScenes;
 
 namespace Behold.Pirates.Tests;
 
-// J14: an item's synced velocity goes to its moving bodies, never to kinematic ones.
+// An item's synced velocity goes to its moving bodies, never to kinematic ones.
 [Collection("game")]
-public sealed class J14VelocityTests(Host host) : PirateTest(host)
+public sealed class VelocityTests(Host host) : PirateTest(host)
 {
     [Fact]
     public void ACorpseDroppedOnTheMoveKeepsTheVelocityItWasCarriedWith()

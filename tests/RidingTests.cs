@@ -4,9 +4,9 @@ using static Behold.Pirates.Tests.PirateScenes;
 
 namespace Behold.Pirates.Tests;
 
-// J12: the local player riding a pirate boat, and punching its crew and hull.
+// The local player riding a pirate boat, and punching its crew and hull.
 [Collection("game")]
-public sealed class J12RidingTests(Host host) : PirateTest(host)
+public sealed class RidingTests(Host host) : PirateTest(host)
 {
     private static Player Player => Player.LocalPlayer;
 

@@ -4,9 +4,9 @@ using static Behold.Pirates.Tests.PirateScenes;
 
 namespace Behold.Pirates.Tests;
 
-// J9: the game's rules bent for pirate corpses and living crew proxies.
+// The game's rules bent for pirate corpses and living crew proxies.
 [Collection("game")]
-public sealed class J09CorpseRuleTests(Host host) : PirateTest(host)
+public sealed class CorpseRuleTests(Host host) : PirateTest(host)
 {
     private static Player Player => Player.LocalPlayer;
 
