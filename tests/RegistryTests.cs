@@ -43,8 +43,10 @@ public sealed class RegistryTests
 
         // A catalog and a network manager that come up later get them too, the fish counted once.
         GameObject original = FindGameInfo();
-        UnityEngine.Object.Instantiate(original);
+        GameObject managers = UnityEngine.Object.Instantiate(original);
         UnityEngine.Object.DestroyImmediate(original);
+        // Spawned as the scene's own managers are, so later tests find a server-side projectile manager.
+        InstanceFinder.NetworkManager.ServerManager.Spawn(managers);
         NetworkManager late = new GameObject("Late NetworkManager").AddComponent<NetworkManager>();
         try
         {
