@@ -13,7 +13,7 @@ internal static class PirateProjectileSupport
     private const uint FirstCrimsonProjectileId = 3500000000u;
     private const uint FirstAzureProjectileId = 3900000000u;
 
-    private static uint _nextProjectileId = 3000000000u;
+    private static uint _nextProjectileId = FirstPirateProjectileId;
     private static uint _nextCrimsonProjectileId = FirstCrimsonProjectileId;
     private static uint _nextAzureProjectileId = FirstAzureProjectileId;
 

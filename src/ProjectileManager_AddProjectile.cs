@@ -21,8 +21,8 @@ namespace Behold.Pirates
                 // Removes 2 damage per other connected player; e.g. with 4 players 6 is
                 // subtracted. Zero or one player leaves damage as is.
                 var otherClients = System.Math.Max(0, PlayerManager.Players.Count - 1);
-                var playerZeroRoundBonus = otherClients * 2;
-                weaponInfo.ProjectileDamage -= playerZeroRoundBonus;
+                var damageReduction = otherClients * 2;
+                weaponInfo.ProjectileDamage -= damageReduction;
             }
         }
 
