@@ -194,9 +194,9 @@ internal static class PirateBoatSupport
     public static Vector3 GetShooterMuzzleFallback(Boat boat, int shooterIndex, Vector3 targetPosition)
     {
         var visual = boat.VisualBoat;
-        var aimSurface = boat.DriverPos ? boat.DriverPos : visual;
-        var aimSurfaceLocal = visual.InverseTransformPoint(aimSurface.position);
-        var shooterLocal = GetShooterLocalPosition(boat, aimSurfaceLocal, shooterIndex, GetShooterCount(boat));
+        var driverStation = boat.DriverPos ? boat.DriverPos : visual;
+        var driverLocalPosition = visual.InverseTransformPoint(driverStation.position);
+        var shooterLocal = GetShooterLocalPosition(boat, driverLocalPosition, shooterIndex, GetShooterCount(boat));
         var shoulder = visual.TransformPoint(shooterLocal + Vector3.up * 1.15f);
         var originalDirection = (targetPosition - shoulder).normalized;
         return shoulder + originalDirection * 0.75f;
@@ -300,14 +300,13 @@ internal static class PirateBoatSupport
         // The side offset is measured from the center of the hull body bounds.
         var hullBody = (Renderer)BoatSkinRendererField.GetValue(boat);
         // Without a hull renderer, z is measured from the visual boat's origin.
-        var bodyFrontToRearZ = hullBody
+        var hullCenterZ = hullBody
             ? boat.VisualBoat.InverseTransformPoint(hullBody.bounds.center).z
             : 0f;
-        var stationLocal = new Vector3(
+        return new Vector3(
             driverLocalPosition.x + offset.x,
             driverLocalPosition.y + offset.y,
-            bodyFrontToRearZ + offset.z);
-        return stationLocal;
+            hullCenterZ + offset.z);
     }
 
     public static int MaximumShooterCount => MaximumShooterCountValue;
@@ -649,7 +648,7 @@ internal static class PirateBoatSupport
         pirateHit = default;
         if (maxDistance <= 0f) return false;
 
-        var mask = (int)GameInfo.NpcLayer | (int)GameInfo.ItemPartLayer;
+        var mask = GameInfo.NpcLayer | GameInfo.ItemPartLayer;
         // A positive radius sweeps a sphere; zero or negative uses a thin ray.
         var hits = radius > 0f
             ? Physics.SphereCastAll(ray, radius, maxDistance, mask, QueryTriggerInteraction.Collide)
@@ -743,56 +742,56 @@ internal static class PirateBoatSupport
     {
         // The crew are visual stand-ins only. The first figure sits just below the
         // driver station; the shooters are placed at their stations around the hull.
-        var aimSurface = boat.DriverPos ? boat.DriverPos : boat.VisualBoat;
+        var driverStation = boat.DriverPos ? boat.DriverPos : boat.VisualBoat;
         var networkId = boat.ObjectId;
-        var pirateLocalPosition = boat.VisualBoat.InverseTransformPoint(aimSurface.position) +
+        var pirateLocalPosition = boat.VisualBoat.InverseTransformPoint(driverStation.position) +
                                   Vector3.down * 0.08f;
-        var pirateLocalRotation = Quaternion.Inverse(boat.VisualBoat.rotation) * aimSurface.rotation;
+        var pirateLocalRotation = Quaternion.Inverse(boat.VisualBoat.rotation) * driverStation.rotation;
         var shooterCount = GetShooterCount(boat);
         var shooterWeapons = GetVisualWeapons(boat, shooterCount);
         // The helm figure is crew index 0 and holds the first weapon, if there is one.
-        var telescope = CreatePirateFigure("Pirate 1", boat, boat.VisualBoat,
+        var helm = CreatePirateFigure("Pirate 1", boat, boat.VisualBoat,
             pirateLocalPosition, pirateLocalRotation, networkId, isShooter: false);
-        var telescopeCrew = telescope.GetComponent<PirateCrewAnimator>();
-        var telescopePose = CreateHelmPose(boat, telescope.transform, telescopeCrew);
-        var telescopeHeldWeapon = shooterWeapons is not null && shooterWeapons.Count > 0
-            ? CreateHeldWeaponVisual(boat, telescope.transform, telescopeCrew, shooterWeapons[0])
+        var helmCrew = helm.GetComponent<PirateCrewAnimator>();
+        var helmPose = CreateHelmPose(boat, helm.transform, helmCrew);
+        var helmHeldWeapon = shooterWeapons is not null && shooterWeapons.Count > 0
+            ? CreateHeldWeaponVisual(boat, helm.transform, helmCrew, shooterWeapons[0])
             : null;
-        var telescopeHealth = telescope.GetComponent<PirateCrewHealth>();
-        telescopeHealth.SetCrewIndex(0);
+        var helmHealth = helm.GetComponent<PirateCrewHealth>();
+        helmHealth.SetCrewIndex(0);
         // The helm figure's base pose and station pose are the same position; only the rotation
         // differs.
-        telescope.AddComponent<PirateCrewRole>().Initialize(boat, telescopeHealth,
+        helm.AddComponent<PirateCrewRole>().Initialize(boat, helmHealth,
             pirateLocalPosition, pirateLocalRotation, pirateLocalPosition, Quaternion.identity,
-            telescopeCrew, telescopePose, telescopeHeldWeapon);
-        // Shooter bowIndex becomes crew index bowIndex + 1 and is named "Pirate {bowIndex + 2}",
-        // so names and indices follow on after the helm figure.
-        bool CreateShooter(int bowIndex)
+            helmCrew, helmPose, helmHeldWeapon);
+        // Shooter shooterIndex becomes crew index shooterIndex + 1 and is named
+        // "Pirate {shooterIndex + 2}", so names and indices follow on after the helm figure.
+        bool CreateShooter(int shooterIndex)
         {
-            var localPosition = GetShooterLocalPosition(boat, pirateLocalPosition, bowIndex, shooterCount);
+            var localPosition = GetShooterLocalPosition(boat, pirateLocalPosition, shooterIndex, shooterCount);
             var pirate = CreatePirateFigure(
-                $"Pirate {bowIndex + 2}",
+                $"Pirate {shooterIndex + 2}",
                 boat,
                 boat.VisualBoat,
                 localPosition,
                 Quaternion.identity,
-                networkId + (bowIndex + 1) * 7919,
+                networkId + (shooterIndex + 1) * 7919,
                 isShooter: true);
             var animator = pirate.GetComponent<PirateCrewAnimator>();
             var pose = CreateHelmPose(boat, pirate.transform, animator);
-            var heldWeapon = shooterWeapons is not null && bowIndex < shooterWeapons.Count
-                ? CreateHeldWeaponVisual(boat, pirate.transform, animator, shooterWeapons[bowIndex])
+            var heldWeapon = shooterWeapons is not null && shooterIndex < shooterWeapons.Count
+                ? CreateHeldWeaponVisual(boat, pirate.transform, animator, shooterWeapons[shooterIndex])
                 : null;
             var health = pirate.GetComponent<PirateCrewHealth>();
-            health.SetCrewIndex(bowIndex + 1);
+            health.SetCrewIndex(shooterIndex + 1);
             pirate.AddComponent<PirateCrewRole>().Initialize(boat, health,
                 pirateLocalPosition, pirateLocalRotation, localPosition, Quaternion.identity,
                 animator, pose, heldWeapon);
             return true;
         }
 
-        for (var bowIndex = 0; bowIndex < shooterCount; ++bowIndex)
-            CreateShooter(bowIndex);
+        for (var shooterIndex = 0; shooterIndex < shooterCount; ++shooterIndex)
+            CreateShooter(shooterIndex);
     }
 
     /// <summary>
@@ -858,7 +857,7 @@ internal static class PirateBoatSupport
         body.transform.localPosition = localPosition;
         body.transform.localRotation = localRotation;
         body.transform.localScale = new Vector3(.55f, .75f, .55f);
-        var materialSource = ((Component)boat.VisualBoat).GetComponentInChildren<Renderer>();
+        var materialSource = boat.VisualBoat.GetComponentInChildren<Renderer>();
         SetColor(body, black, materialSource);
 
         var head = GameObject.CreatePrimitive(PrimitiveType.Sphere);
@@ -950,8 +949,8 @@ internal static class PirateBoatSupport
 
         var rightIk = player.Arms ? (IK)PlayerRightArmIkField.GetValue(player.Arms) : null;
         var leftIk = player.Arms ? (IK)PlayerLeftArmIkField.GetValue(player.Arms) : null;
-        var rightHand = FindClonedBone(rightIk ? ((Component)rightIk).transform : null, sourceSkeleton, clonedSkeleton);
-        var leftHand = FindClonedBone(leftIk ? ((Component)leftIk).transform : null, sourceSkeleton, clonedSkeleton);
+        var rightHand = FindClonedBone(rightIk ? rightIk.transform : null, sourceSkeleton, clonedSkeleton);
+        var leftHand = FindClonedBone(leftIk ? leftIk.transform : null, sourceSkeleton, clonedSkeleton);
 
         // Fall back to bone names, then the player's hand bones, then the outermost hand bones.
         rightHand ??= FindDescendantByName(clonedSkeleton, "Hand_R");
@@ -1247,8 +1246,8 @@ internal static class PirateBoatSupport
             return;
         }
 
-        var clientState = camera.position + camera.forward * weapon.ThirdPersonOffset;
-        pivot.localPosition = player.transform.InverseTransformPoint(clientState);
+        var holdPosition = camera.position + camera.forward * weapon.ThirdPersonOffset;
+        pivot.localPosition = player.transform.InverseTransformPoint(holdPosition);
         pivot.localRotation = Quaternion.Inverse(player.transform.rotation) * camera.rotation;
     }
 
@@ -1347,7 +1346,7 @@ internal static class PirateBoatSupport
 
         var hitbox = hitboxObject.AddComponent<CapsuleCollider>();
         hitbox.height = 1.9f;
-        hitbox.radius = ShooterStationHeight;
+        hitbox.radius = .28f;
         hitbox.direction = 1;
         hitbox.isTrigger = true;
 
