@@ -183,10 +183,6 @@ internal sealed class PirateBoatController : MonoBehaviour
                 return;
             }
 
-            var toTarget = target.Transform.position - rig.position;
-            toTarget.y = 0f;
-            var distance = toTarget.magnitude;
-            _ = distance > 0.01f ? toTarget / distance : Vector3.forward;
             // Follow the desired tangent on a circular path around the player.
             desiredDirection = GetOrbitPointDirection(rig.position, target.Transform.position);
         }
@@ -264,12 +260,12 @@ internal sealed class PirateBoatController : MonoBehaviour
         var threatPosition = target
             ? (target.HiddenPhysicsRig ? target.HiddenPhysicsRig.position : target.transform.position)
             : Island.IslandPos;
-        var awayVector = threatPosition - rig.position;
-        awayVector.y = 0f;
+        var toThreat = threatPosition - rig.position;
+        toThreat.y = 0f;
         var traveledVector = rig.position - _retreatStartPosition;
         traveledVector.y = 0f;
         // With no enemy boat, the island is fled from but never blocks completion.
-        var threatClear = !target || awayVector.sqrMagnitude >= RetreatThreatDespawnDistance * RetreatThreatDespawnDistance;
+        var threatClear = !target || toThreat.sqrMagnitude >= RetreatThreatDespawnDistance * RetreatThreatDespawnDistance;
         if (traveledVector.sqrMagnitude >= RetreatDespawnDistance * RetreatDespawnDistance && threatClear)
         {
             _retreatComplete = true;
@@ -277,8 +273,8 @@ internal sealed class PirateBoatController : MonoBehaviour
             return;
         }
 
-        // awayVector points from the boat to the threat, so its negation heads away.
-        var desiredDirection = -awayVector;
+        // toThreat points from the boat to the threat, so its negation heads away.
+        var desiredDirection = -toThreat;
         if (desiredDirection.sqrMagnitude <= 0.01f)
             desiredDirection = GetHullForward();
         else
@@ -1015,7 +1011,7 @@ internal sealed class PirateBoatController : MonoBehaviour
         var hiddenRig = _boat.HiddenPhysicsRig;
         // Damping can only drop here, to at most 0.35 linear and 0.5 angular, so the roll and
         // descent are not damped out.
-        hiddenRig.linearDamping = Mathf.Min(hiddenRig.linearDamping, SinkRollAcceleration);
+        hiddenRig.linearDamping = Mathf.Min(hiddenRig.linearDamping, 0.35f);
         hiddenRig.angularDamping = Mathf.Min(hiddenRig.angularDamping, 0.5f);
     }
 

@@ -31,7 +31,7 @@ namespace Behold.Pirates
         private const float StreamReinforcementCooldown = 6f;
         private const float UpgradeMotorWeightMultiplier = 0.35f;
         private const float FleetWorthLowerBound = 0.75f;
-        private const int WorthPercentPerDistanceBand = 10;
+        private const int DistanceBandWorthDivisor = 10;
         private const int WorthNormalizationReference = 100;
         private const int NormalizedWorthPerDoubling = 100;
         private const int FallbackMotorWorthPerTier = 100;
@@ -236,11 +236,11 @@ namespace Behold.Pirates
                 MaximumFleetBearingOffsetDegrees);
             // The whole fleet comes from up to 90° either side of the line from the island through
             // the target.
-            var directionToTarget = Quaternion.AngleAxis(fleetBearingOffset, Vector3.up) * baseDirection;
+            var fleetDirection = Quaternion.AngleAxis(fleetBearingOffset, Vector3.up) * baseDirection;
             float formationAngle = UnityEngine.Random.Range(-FleetArcJitterDegrees, FleetArcJitterDegrees);
             for (int boatIndex = 0; boatIndex < fleetSize; boatIndex++)
             {
-                SpawnPirateBoat(target, boatPrefab, fleet.Boats[boatIndex], directionToTarget, formationAngle,
+                SpawnPirateBoat(target, boatPrefab, fleet.Boats[boatIndex], fleetDirection, formationAngle,
                     boatIndex, fleetSize);
             }
 
@@ -253,14 +253,13 @@ namespace Behold.Pirates
         {
             // Offsets are centred on zero: 3 boats give -1, 0, 1 and 2 boats give -0.5, 0.5.
             float formationOffset = index - (boatCount - 1) * 0.5f;
-            var horizonOffset = Quaternion.AngleAxis(
+            var spawnDirection = Quaternion.AngleAxis(
                 formationAngle + formationOffset * FleetArcSpacingDegrees,
                 Vector3.up) * seawardDirection;
             // Outer boats spawn slightly farther out, 5 units per offset step, bending the line
             // into an arc.
             float spawnDistance = HorizonSpawnDistance + Mathf.Abs(formationOffset) * 5f;
-            var outerArcEndpoint = horizonOffset * spawnDistance;
-            var spawnPosition = target.Transform.position + outerArcEndpoint;
+            var spawnPosition = target.Transform.position + spawnDirection * spawnDistance;
             // Height is taken from the game's boat spawn point so the hull sits on the water.
             spawnPosition.y = SpawnManager.BoatSpawnPos.y;
 
@@ -284,12 +283,12 @@ namespace Behold.Pirates
             // the longest range.
             IReadOnlyList<PirateWeaponDefinition> weapons = plan.Weapons.OrderBy(weapon => weapon.AttackRange).ToArray();
             int shooterCount = weapons.Count;
-            float minimumOrbitRange = weapons.Max(weapon => weapon.AttackRange)
-                                      * WeaponRangeOrbitMultiplier;
+            float orbitRadius = weapons.Max(weapon => weapon.AttackRange)
+                                * WeaponRangeOrbitMultiplier;
             ConfigureLongRangeNetworkVisibility(pirateBoat);
             PirateBoatSupport.RegisterServerPirate(pirateBoat, weapons, team, plan.Worth);
             var controller = pirateBoat.gameObject.AddComponent<PirateBoatController>();
-            controller.Initialize(pirateBoat, weapons, minimumOrbitRange, _openSeaBoundary);
+            controller.Initialize(pirateBoat, weapons, orbitRadius, _openSeaBoundary);
             // Network values below are assigned after Spawn.
             Server.Instance.Spawn(pirateBoat.gameObject);
             // The skin value carries shooter count and team to clients.
@@ -847,7 +846,7 @@ namespace Behold.Pirates
             // Each distance band adds a tenth of the worth: one band gives worth/10, three bands
             // give 3*worth/10 (worth 500 at 3.4 bands gives 150). Done in long and clamped so a
             // large worth cannot overflow.
-            long multipliedWorth = (long)worth * distanceBands / WorthPercentPerDistanceBand;
+            long multipliedWorth = (long)worth * distanceBands / DistanceBandWorthDivisor;
             return multipliedWorth < int.MaxValue ? (int)multipliedWorth : int.MaxValue;
         }
 
@@ -918,7 +917,7 @@ namespace Behold.Pirates
             // Log2 compression of raw worth: 100 * log2(1 + raw/100), rounded, at least 1. Worked
             // numbers: raw 100 gives 100, raw 300 gives 200, raw 700 gives 300, so each doubling
             // of (raw + 100) adds 100.
-            double normalizedWorth = WorthNormalizationReference
+            double normalizedWorth = NormalizedWorthPerDoubling
                                      * Math.Log(1d + rawWorth / (double)WorthNormalizationReference, 2d);
             return normalizedWorth < int.MaxValue ? Math.Max(1, (int)Math.Round(normalizedWorth)) : int.MaxValue;
         }
