@@ -523,7 +523,7 @@ namespace Behold.Pirates
             int leftBoss = left.BossType == CreatureBossType.None ? 0 : 1;
             int rightBoss = right.BossType == CreatureBossType.None ? 0 : 1;
             int result = leftBoss.CompareTo(rightBoss);
-            return result == 0 ? ((Item)left).DefaultWorth.CompareTo(((Item)right).DefaultWorth) : result;
+            return result == 0 ? left.DefaultWorth.CompareTo(right.DefaultWorth) : result;
         }
 
         private static HashSet<string> NormalizeBaitNames(IEnumerable<string> baitNames)

@@ -81,19 +81,19 @@ internal sealed class PirateCrewHealth : MonoBehaviour
         {
             if (!Alive)
                 return false;
-            PirateBoatController matchController = _boat.GetComponent<PirateBoatController>();
+            PirateBoatController controller = _boat.GetComponent<PirateBoatController>();
 
             if (!_isShooter)
             {
-                if (matchController)
-                    return !matchController.IsHelmsmanShooting(this);
+                if (controller)
+                    return !controller.IsHelmsmanShooting(this);
                 // Without a controller, radar being unlocked or a steering input above 0.05 counts
                 // as manning the helm.
                 return _boat.BoatRadarUnlocked || Mathf.Abs(_boat._driverYInput.Value) > 0.05f;
             }
 
-            if (matchController)
-                return matchController.IsShooterAtHelm(this);
+            if (controller)
+                return controller.IsShooterAtHelm(this);
 
             // Without a boat controller, the first read after the helm locks records the loss time
             // when no death handler has set it.
@@ -105,7 +105,7 @@ internal sealed class PirateCrewHealth : MonoBehaviour
             }
 
             // Wait one second after the helmsman is lost before taking over.
-            if (Time.time - _helmsmanLostAt < 1f)
+            if (Time.time - _helmsmanLostAt < PirateBoatController.ShooterHelmTakeoverDelay)
                 return false;
 
             foreach (PirateCrewHealth crew
@@ -211,9 +211,9 @@ internal sealed class PirateCrewHealth : MonoBehaviour
                         crew._helmsmanLostAt = lostAt;
                 }
 
-                PirateBoatController matchController = _boat.GetComponent<PirateBoatController>();
-                if (matchController)
-                    matchController.NotifyHelmsmanLost();
+                PirateBoatController controller = _boat.GetComponent<PirateBoatController>();
+                if (controller)
+                    controller.NotifyHelmsmanLost();
             }
         }
     }

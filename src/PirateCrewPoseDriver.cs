@@ -148,16 +148,16 @@ internal sealed class PirateCrewPoseDriver : MonoBehaviour
         var existing = hand.GetComponent<IK>();
         // Only a solver added here may have its default target destroyed; an existing solver keeps
         // whatever it had.
-        bool createdNowOrphaned = existing == null;
+        bool solverAdded = existing == null;
         var solver = existing != null ? existing : hand.gameObject.AddComponent<IK>();
-        var originalTarget = createdNowOrphaned ? solver.Target : null;
+        var originalTarget = solverAdded ? solver.Target : null;
         solver.Target = target;
 
         // The solver is resolved manually; the component itself stays disabled.
         solver.enabled = false;
 
         // Discard the default target object of a newly added solver.
-        if (createdNowOrphaned && originalTarget != null && originalTarget != target)
+        if (solverAdded && originalTarget != null && originalTarget != target)
             UnityEngine.Object.Destroy(originalTarget.gameObject);
 
         return solver;

@@ -267,12 +267,12 @@ internal static class PirateRagdoll
         Transform character,
         Creature creature)
     {
-        Dictionary<string, SkinnedMeshRenderer> sourceByBone = new Dictionary<string, SkinnedMeshRenderer>();
+        Dictionary<string, SkinnedMeshRenderer> sourceByName = new Dictionary<string, SkinnedMeshRenderer>();
         foreach (SkinnedMeshRenderer source in pirateVisual.GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
             // Renderers are matched by GameObject name; if two share a name, the last one found
             // wins.
-            sourceByBone[source.gameObject.name] = source;
+            sourceByName[source.gameObject.name] = source;
         }
 
         List<Renderer> activeRenderers = (List<Renderer>)ItemRenderersField.GetValue(creature);
@@ -281,7 +281,7 @@ internal static class PirateRagdoll
         activeRenderers.Clear();
         foreach (SkinnedMeshRenderer bodyPart in character.GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
-            if (!sourceByBone.TryGetValue(bodyPart.gameObject.name, out SkinnedMeshRenderer source))
+            if (!sourceByName.TryGetValue(bodyPart.gameObject.name, out SkinnedMeshRenderer source))
             {
                 // Ragdoll parts with no same-named pirate renderer are hidden rather than shown
                 // with the dead player's look.
@@ -370,35 +370,35 @@ internal static class PirateRagdoll
     /// </summary>
     private static void ConfigurePlayerCarryPose(DeadPlayer template, Creature creature)
     {
-        Vector3 creatureRootPosition = creature.HeldPos;
-        Quaternion creatureRootRotation = Quaternion.Euler(creature.HeldRot);
-        Vector3 creatureAttachmentPosition = creature.EatPos;
-        Quaternion creaturePaletteRelativeRotation =
+        Vector3 creatureHeldPosition = creature.HeldPos;
+        Quaternion creatureHeldRotation = Quaternion.Euler(creature.HeldRot);
+        Vector3 creatureEatPosition = creature.EatPos;
+        Quaternion creatureEatRotation =
             Quaternion.Euler(creature.EatRot);
 
-        Vector3 corpseRootPosition = template.HeldPos
+        Vector3 corpseHeldPosition = template.HeldPos
             + Vector3.up * PirateHeldHeightOffset;
         // The extra roll is applied before the template rotation, and the height offset lifts the
         // held corpse by 0.55 units.
-        Quaternion corpseRootRotation = Quaternion.Euler(0f, 0f, PirateHeldRoll)
+        Quaternion corpseHeldRotation = Quaternion.Euler(0f, 0f, PirateHeldRoll)
             * Quaternion.Euler(template.HeldRot);
 
         // The eat pose keeps the creature's offset from its held pose, so e.g. held (0,0,1) and
         // eat (0,0.2,1) on the creature become corpse held + (0,0.2,0).
-        Vector3 corpseAttachmentPosition = corpseRootPosition
-            + (creatureAttachmentPosition - creatureRootPosition);
+        Vector3 corpseEatPosition = corpseHeldPosition
+            + (creatureEatPosition - creatureHeldPosition);
         // The eat rotation keeps its rotation relative to the held rotation, rebased from the
         // creature's held rotation onto the corpse's.
-        Quaternion corpsePaletteRelativeRotation =
-            corpseRootRotation * Quaternion.Inverse(creatureRootRotation)
-            * creaturePaletteRelativeRotation;
+        Quaternion corpseEatRotation =
+            corpseHeldRotation * Quaternion.Inverse(creatureHeldRotation)
+            * creatureEatRotation;
 
-        ItemHeldPositionField.SetValue(creature, corpseRootPosition);
-        ItemHeldRotationField.SetValue(creature, corpseRootRotation.eulerAngles);
-        CreatureEatPositionField.SetValue(creature, corpseAttachmentPosition);
+        ItemHeldPositionField.SetValue(creature, corpseHeldPosition);
+        ItemHeldRotationField.SetValue(creature, corpseHeldRotation.eulerAngles);
+        CreatureEatPositionField.SetValue(creature, corpseEatPosition);
         CreatureEatRotationField.SetValue(
             creature,
-            corpsePaletteRelativeRotation.eulerAngles);
+            corpseEatRotation.eulerAngles);
     }
 
     /// <summary>
@@ -503,10 +503,10 @@ internal static class PirateRagdoll
                 continue;
             }
 
-            FloatInfo float_ = new FloatInfo();
-            FloatInfoRigField.SetValue(float_, mappedRigidbody);
-            FloatInfoCustomPointField.SetValue(float_, mappedPoint);
-            mappedFloats.Add(float_);
+            FloatInfo floatInfo = new FloatInfo();
+            FloatInfoRigField.SetValue(floatInfo, mappedRigidbody);
+            FloatInfoCustomPointField.SetValue(floatInfo, mappedPoint);
+            mappedFloats.Add(floatInfo);
         }
 
         // Only a complete one-to-one mapping is used; otherwise every ragdoll body becomes a float
@@ -524,9 +524,9 @@ internal static class PirateRagdoll
                 continue;
             }
 
-            FloatInfo float_ = new FloatInfo();
-            FloatInfoRigField.SetValue(float_, body);
-            mappedFloats.Add(float_);
+            FloatInfo floatInfo = new FloatInfo();
+            FloatInfoRigField.SetValue(floatInfo, body);
+            mappedFloats.Add(floatInfo);
         }
 
         return mappedFloats.ToArray();
